@@ -40,6 +40,7 @@ namespace LethalDirector
         public static ConfigEntry<KeyCode> CommandKey { get; private set; }
         public static ConfigEntry<KeyCode> CancelCommandKey { get; private set; }
         public static ConfigEntry<KeyCode> SlowKey { get; private set; }
+        public static ConfigEntry<KeyCode> PossessKey { get; private set; }
 
         public static ConfigEntry<bool> DisableRoomCulling { get; private set; }
         public static ConfigEntry<bool> ShowVentHighlight { get; private set; }
@@ -54,10 +55,12 @@ namespace LethalDirector
         public static ConfigEntry<float> MinPriceMultiplier { get; private set; }
         public static ConfigEntry<float> MaxPriceMultiplier { get; private set; }
         public static ConfigEntry<float> OffMoonPriceMultiplier { get; private set; }
+        public static ConfigEntry<float> OldBirdOffMoonMultiplier { get; private set; }
 
         public static ConfigEntry<float> VentSpawnDelaySeconds { get; private set; }
         public static ConfigEntry<float> GracePeriodSeconds { get; private set; }
         public static ConfigEntry<int> MaxAliveEnemies { get; private set; }
+        public static ConfigEntry<int> OldBirdNestsPerMoon { get; private set; }
 
         public static ConfigEntry<int> QuotaTarget { get; private set; }
         public static ConfigEntry<int> DaysPerQuota { get; private set; }
@@ -143,6 +146,8 @@ namespace LethalDirector
         public static float EffectiveMinPriceMultiplier => Effective(MinPriceMultiplier);
         public static float EffectiveMaxPriceMultiplier => Effective(MaxPriceMultiplier);
         public static float EffectiveOffMoonPriceMultiplier => Effective(OffMoonPriceMultiplier);
+        public static float EffectiveOldBirdOffMoonMultiplier => Effective(OldBirdOffMoonMultiplier);
+        public static int EffectiveOldBirdNestsPerMoon => Effective(OldBirdNestsPerMoon);
         public static float EffectiveVentSpawnDelay => Effective(VentSpawnDelaySeconds);
         public static float EffectivePlayerPingInterval => Effective(PlayerPingIntervalSeconds);
         public static float EffectivePlayerPingDuration => Effective(PlayerPingDurationSeconds);
@@ -184,6 +189,7 @@ namespace LethalDirector
             CommandKey = config.Bind(SecControls, "CommandKey", KeyCode.G, "Aim at an enemy to select it, aim at a spot to send it there.");
             CancelCommandKey = config.Bind(SecControls, "CancelCommandKey", KeyCode.H, "Cancel the selected enemy's order (or all orders).");
             SlowKey = config.Bind(SecControls, "SlowKey", KeyCode.J, "Director: slow down the survivors (needs the 'Molasses' upgrade).");
+            PossessKey = config.Bind(SecControls, "PossessKey", KeyCode.P, "Director: take control of the aimed monster, press again to leave it (needs the 'Puppet master' upgrade).");
 
             DisableRoomCulling = config.Bind(SecVisuals, "DisableRoomCulling", true, "Render the entire facility interior at once for the Director.");
             ShowVentHighlight = config.Bind(SecVisuals, "ShowVentHighlight", true, "Highlight vents through walls for the Director.");
@@ -199,8 +205,10 @@ namespace LethalDirector
             MinPriceMultiplier = BindFloat(SecEconomy, "MinPriceMultiplier", 0.7f, "Lowest price multiplier for common native enemies.", 0.1f, 5f, 0.05f);
             MaxPriceMultiplier = BindFloat(SecEconomy, "MaxPriceMultiplier", 1.6f, "Highest price multiplier for rare native enemies.", 0.1f, 10f, 0.05f);
             OffMoonPriceMultiplier = BindFloat(SecEconomy, "OffMoonPriceMultiplier", 5f, "Price multiplier for enemies not native to the current moon.", 1f, 20f, 0.5f);
+            OldBirdOffMoonMultiplier = BindFloat(SecEconomy, "OldBirdOffMoonMultiplier", 1f, "Price multiplier for the Old Bird when it is not native to the current moon.", 0.1f, 20f, 0.1f);
 
             VentSpawnDelaySeconds = BindFloat(SecSpawning, "VentSpawnDelaySeconds", 4f, "Seconds before an enemy exits a vent after being bought.", 0.5f, 30f, 0.5f);
+            OldBirdNestsPerMoon = BindInt(SecSpawning, "OldBirdNestsPerMoon", 2, "Dormant Old Birds (nests) the host places on every moon with time, away from the ship.", 0, 10, 1);
             GracePeriodSeconds = BindFloat(SecMatch, "GracePeriodSeconds", 75f, "Seconds after landing during which the Director cannot spawn or use tricks.", 0f, 600f, 15f);
             MaxAliveEnemies = BindInt(SecMatch, "MaxAliveEnemies", 6, "Max living enemies at once, vent spawns included (0 = unlimited).", 0, 40, 1);
 

@@ -13,17 +13,33 @@ using UnityEngine;
 using UnityEngine.AI;
 using HarmonyLib;
 using GameNetcodeStuff;
-using LethalDirector.Patches;
-using LethalDirector.Network;
 using Unity.Netcode;
 
 namespace LethalDirector
 {
     /// <summary>
+    /// One priced monster of the director's inside or outside catalog.
+    /// </summary>
+    public class SpawnEntryInfo
+    {
+        public int CatalogIndex;
+        /// <summary>Index in the current moon's own list, or -1 off-moon.</summary>
+        public int NativeLevelIndex;
+        public EnemyType EnemyType;
+        public string DisplayName;
+        /// <summary>Share of the moon's summed native rarity, in percent; 0 off-moon.</summary>
+        public float SpawnPercentage;
+        public int BasePrice;
+        public int FinalPrice;
+        public bool IsOutside;
+        public bool IsOffMoon;
+    }
+
+    /// <summary>
     /// Everything here is static, so values survive between rounds until OnRoundStarted or
     /// OnReturnToOrbit resets them.
     /// </summary>
-    public static class DirectorManager
+    public static partial class DirectorManager
     {
         /// <summary>
         /// Sentinel for "no director": client id 0 is a real id in Netcode (the server's), so the

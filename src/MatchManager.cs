@@ -9,19 +9,34 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using Object = UnityEngine.Object;
 
 namespace LethalDirector
 {
+    /// <summary>
+    /// Who took a quota or the match. Sent as one byte.
+    /// </summary>
+    public enum RoundWinner : byte
+    {
+        None,
+        Survivor,
+        Director
+    }
+
     /// <summary>
     /// The host decides, others obey. Best-of-3 match: SetNewProfitQuota and
     /// FirePlayersAfterDeadline are intercepted; a quota has DaysPerQuota in-game days to reach its
     /// scrap target, on a moon picked at random for each quota.
     /// </summary>
-    public static class MatchManager
+    public static partial class MatchManager
     {
         /// <summary>
         /// A side takes the match at two quota wins; since each quota gives exactly one win, at

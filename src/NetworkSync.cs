@@ -29,6 +29,8 @@ namespace LethalDirector
         private const string MsgSlowEvent = "LethalDirector_SlowEvent";
         private const string MsgWeather = "LethalDirector_Weather";
         private const string MsgEnemyCommandSync = "LethalDirector_EnemyCommandSync";
+        private const string MsgRequestPossess = "LethalDirector_RequestPossess";
+        private const string MsgPossessionState = "LethalDirector_PossessionState";
 
         /// <summary>
         /// True on a listen host or a dedicated server.
@@ -76,6 +78,8 @@ namespace LethalDirector
             cmm.RegisterNamedMessageHandler(MsgSlowEvent, OnSlowEventMessage);
             cmm.RegisterNamedMessageHandler(MsgWeather, OnWeatherMessage);
             cmm.RegisterNamedMessageHandler(MsgEnemyCommandSync, OnEnemyCommandSyncMessage);
+            cmm.RegisterNamedMessageHandler(MsgRequestPossess, OnRequestPossessMessage);
+            cmm.RegisterNamedMessageHandler(MsgPossessionState, OnPossessionStateMessage);
             // The host pushes its config. A client asks for a full snapshot instead, because it
             // may join after state has already changed.
             if (IsHost)
@@ -404,6 +408,7 @@ namespace LethalDirector
             // are sent instead of a real buyer.
             SendUpgradeState(ulong.MaxValue, UpgradeSide.Survivor, -1, 0, false, senderClientId);
             SendWeather(_lastWeather, false, senderClientId);
+            SendPossession(PossessionManager.IsPossessing, PossessionManager.PossessedEnemyId, false, senderClientId);
         }
         public static void RequestBuyUpgrade(UpgradeSide side, int upgradeId)
         {
@@ -448,7 +453,7 @@ namespace LethalDirector
         }
 
         /// <summary>
-        /// Wire layout: three ints, then survivor counts (length and values), then director counts,
+        /// Wire layout: four ints, then survivor counts (length and values), then director counts,
         /// then buyer ulong, side byte, id and points. OnUpgradeStateMessage reads in this exact
         /// order.
         /// </summary>
@@ -457,16 +462,18 @@ namespace LethalDirector
             int[] survivorCopy = UpgradeManager.SurvivorCountsCopy();
             int[] directorCopy = UpgradeManager.DirectorCountsCopy();
 
-            // No max size is given, so the buffer cannot grow past 256 bytes. The payload is 41 +
-            // 4 × (survivor + director entries) bytes, so at most 53 entries fit in total.
+            // No max size is given, so the buffer cannot grow past 256 bytes. The payload is 45 +
+            // 4 × (survivor + director entries) bytes, so at most 52 entries fit in total.
             using (FastBufferWriter writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp))
             {
                 int survivorPoints = UpgradeManager.SurvivorPoints;
                 int directorPoints = UpgradeManager.DirectorPoints;
                 int slowUsed = UpgradeManager.SlowUsedToday;
+                int possessionsUsed = UpgradeManager.PossessionsUsed;
                 writer.WriteValueSafe(ref survivorPoints);
                 writer.WriteValueSafe(ref directorPoints);
                 writer.WriteValueSafe(ref slowUsed);
+                writer.WriteValueSafe(ref possessionsUsed);
 
                 int survivorLength = survivorCopy.Length;
                 writer.WriteValueSafe(ref survivorLength);
@@ -542,6 +549,7 @@ namespace LethalDirector
             reader.ReadValueSafe(out int survivorPoints);
             reader.ReadValueSafe(out int directorPoints);
             reader.ReadValueSafe(out int slowUsed);
+            reader.ReadValueSafe(out int possessionsUsed);
             int[] survivorCounts = ReadIntArray(reader);
             int[] directorCounts = ReadIntArray(reader);
             reader.ReadValueSafe(out ulong buyerClientId);
@@ -555,6 +563,7 @@ namespace LethalDirector
                 survivorCounts,
                 directorCounts,
                 slowUsed,
+                possessionsUsed,
                 buyerClientId,
                 (UpgradeSide)sideByte,
                 boughtId,
@@ -784,6 +793,90 @@ namespace LethalDirector
         }
 
         /// <summary>
+        /// The host handles its own request directly. Client requests are checked in
+        /// PossessionManager.ServerHandleRequest against the sender id.
+        /// </summary>
+        public static void RequestPossess(ulong enemyId, bool release)
+        {
+            if (IsHost)
+            {
+                PossessionManager.ServerHandleRequest(LocalClientId, enemyId, release);
+                return;
+            }
+
+            if (Cmm == null)
+            {
+                return;
+            }
+
+            using (FastBufferWriter writer = new FastBufferWriter(16, Unity.Collections.Allocator.Temp))
+            {
+                writer.WriteValueSafe(ref enemyId);
+                writer.WriteValueSafe(ref release);
+                Cmm.SendNamedMessage(MsgRequestPossess, NetworkManager.ServerClientId, writer, NetworkDelivery.Reliable);
+            }
+        }
+
+        public static void BroadcastPossession(bool possessing, ulong enemyId)
+        {
+            if (!IsHost)
+            {
+                return;
+            }
+
+            // Applied locally first because OnPossessionStateMessage ignores the host.
+            PossessionManager.ApplyRemoteState(possessing, enemyId);
+
+            if (Cmm == null)
+            {
+                return;
+            }
+
+            SendPossession(possessing, enemyId, true, 0UL);
+        }
+
+        private static void SendPossession(bool possessing, ulong enemyId, bool toAll, ulong targetClientId)
+        {
+            using (FastBufferWriter writer = new FastBufferWriter(16, Unity.Collections.Allocator.Temp))
+            {
+                writer.WriteValueSafe(ref possessing);
+                writer.WriteValueSafe(ref enemyId);
+                if (toAll)
+                {
+                    Cmm.SendNamedMessageToAll(MsgPossessionState, writer, NetworkDelivery.Reliable);
+                }
+                else
+                {
+                    Cmm.SendNamedMessage(MsgPossessionState, targetClientId, writer, NetworkDelivery.Reliable);
+                }
+            }
+        }
+
+        private static void OnRequestPossessMessage(ulong senderClientId, FastBufferReader reader)
+        {
+            if (!IsHost)
+            {
+                return;
+            }
+
+            reader.ReadValueSafe(out ulong enemyId);
+            reader.ReadValueSafe(out bool release);
+            PossessionManager.ServerHandleRequest(senderClientId, enemyId, release);
+        }
+
+        private static void OnPossessionStateMessage(ulong senderClientId, FastBufferReader reader)
+        {
+            if (IsHost)
+            {
+                return;
+            }
+
+            reader.ReadValueSafe(out bool possessing);
+            reader.ReadValueSafe(out ulong enemyId);
+            PossessionManager.ApplyRemoteState(possessing, enemyId);
+        }
+
+        /// <summary>
         /// showRecap, applyQuota and deposit describe this one event. They are not stored match
         /// state.
         /// </summary>
@@ -798,7 +891,7 @@ namespace LethalDirector
         }
 
         /// <summary>
-        /// Field order must match OnMatchStateMessage exactly. The payload is 57 bytes, within the
+        /// Field order must match OnMatchStateMessage exactly. The payload is 61 bytes, within the
         /// fixed 128-byte buffer.
         /// </summary>
         private static void SendMatchState(bool showRecap, bool applyQuota, int deposit, bool toAll, ulong targetClientId)
@@ -842,6 +935,8 @@ namespace LethalDirector
                 writer.WriteValueSafe(ref currentSold);
                 writer.WriteValueSafe(ref currentQuota);
                 writer.WriteValueSafe(ref deposit);
+                int daysPlayed = MatchManager.DaysPlayed;
+                writer.WriteValueSafe(ref daysPlayed);
 
                 if (toAll)
                 {
@@ -879,6 +974,7 @@ namespace LethalDirector
             reader.ReadValueSafe(out int currentSold);
             reader.ReadValueSafe(out int currentQuota);
             reader.ReadValueSafe(out int deposit);
+            reader.ReadValueSafe(out int daysPlayed);
 
             MatchManager.ApplyRemoteState(
                 match,
@@ -898,7 +994,8 @@ namespace LethalDirector
                 applyQuota,
                 currentSold,
                 currentQuota,
-                deposit);
+                deposit,
+                daysPlayed);
         }
 
         /// <summary>

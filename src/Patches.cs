@@ -19,7 +19,7 @@ namespace LethalDirector
     //  PATCHES HARMONY
     // ============================================================
     [HarmonyPatch]
-    public static class Patches
+    public static partial class Patches
     {
         // -------------------------------------------------------
         //  Cycle de vie (rounds, orbite)

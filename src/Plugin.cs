@@ -9,7 +9,7 @@ using HarmonyLib;
 namespace LethalDirector
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = "Lordevia.LethalDirector_1v1";
         public const string PluginName = "Lethaldirector(1v1)";
@@ -31,7 +31,7 @@ namespace LethalDirector
             // only logged and the remaining patch sets are still applied.
             _harmony = new Harmony(PluginGuid);
             // Patches principaux (classe Patches)
-            try { _harmony.PatchAll(typeof(Patches)); }
+            try { _harmony.CreateClassProcessor(typeof(Patches)).Patch(); }
             catch (System.Exception e) { Log.LogError("Erreur pendant l'application des patches principaux : " + e); }
 
             // Patches de ciblage des ennemis

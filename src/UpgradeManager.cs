@@ -13,15 +13,62 @@ using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
+using Unity.Netcode;
 using UnityEngine;
+
+using Random = UnityEngine.Random;
 
 namespace LethalDirector
 {
+    /// <summary>
+    /// The two sides of the shop. Sent as one byte.
+    /// </summary>
+    public enum UpgradeSide : byte
+    {
+        Survivor,
+        Director
+    }
+
+    /// <summary>
+    /// Survivor upgrades; the value is the counter index and travels on the wire.
+    /// </summary>
+    public enum SurvivorUpgrade
+    {
+        ScrapValue,
+        MoveSpeed,
+        ShotgunKit,
+        DamageImmunity,
+        Health,
+        Jetpack,
+        ExtraScrap,
+        UtilityKit,
+        LightScrap,
+        ShovelDamage
+    }
+
+    /// <summary>
+    /// Director upgrades; the value is the counter index and travels on the wire.
+    /// </summary>
+    public enum DirectorUpgrade
+    {
+        CreditGain,
+        MonsterDamage,
+        StartCredits,
+        CheapTricks,
+        CheapMonsters,
+        NoonSpawn,
+        QuotaIncrease,
+        SlowAbility,
+        BadWeather,
+        ExtraTraps,
+        Possession
+    }
+
     // Upgrade shop. Two independent catalogues (survivors and director) with their OWN point
     // banks and one-by-one-bought counters. Points are granted to BOTH sides with every
     // quota the survivors fill (quota number x configured gain). Server keeps authoritative
     // state and broadcasts it after every change.
-    public static class UpgradeManager
+    public static partial class UpgradeManager
     {
         /// <summary>
         /// These sizes bound every upgrade id: ServerHandleBuy rejects ids at or above them, and
