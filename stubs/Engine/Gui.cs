@@ -86,6 +86,7 @@ namespace UnityEngine
         /// <summary>The next button or toggle whose text contains this reports a click.</summary>
         public static void QueueClick(string text) => _clicks.Enqueue(text);
         public static int PendingClicks => _clicks.Count;
+        public static void ClearClicks() => _clicks.Clear();
 
         internal static void BeginFrame() { _current = new List<GuiItem>(); color = Color.white; }
         internal static void EndFrame() => LastFrame = _current;

@@ -1,5 +1,6 @@
 // Stand-in for the networking library (Unity.Netcode): FastBufferWriter and FastBufferReader.
-// Values are stored as their raw little-endian bytes (the layout of the unmanaged value);
+// Values are stored as the raw bytes of the unmanaged value, i.e. little-endian on the x86/ARM
+// machines the stand-in runs on;
 // strings as a uint32 char count followed by UTF-16 code units (2 bytes each), or by the low
 // byte of each char when oneByteChars is set. Both are classes here, so copies passed to
 // helpers share one position, as the library's handle-based structs do.
