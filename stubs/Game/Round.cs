@@ -216,8 +216,20 @@ public class RoundManager : NetworkBehaviour
         currentLevel = newLevel;
         powerOn = true;
         foreach (BreakerBox box in UnityEngine.Object.FindObjectsOfType<BreakerBox>()) box.isPowerOn = true;
+        currentHour = -1;
         SpawnScrapInLevel();
         SpawnMapObjects();
+    }
+
+    /// <summary>Server, on the moon: the game's own spawn passes run once every in-game hour.</summary>
+    private void Update()
+    {
+        StartOfRound sor = StartOfRound.Instance;
+        TimeOfDay time = TimeOfDay.Instance;
+        if (!IsServer || sor == null || time == null || !sor.shipHasLanded || sor.shipIsLeaving) return;
+        int hour = (int)(time.currentDayTime / time.lengthOfHours);
+        if (hour == currentHour) return;
+        currentHour = hour;
         PlotOutEnemiesForNextHour();
         SpawnDaytimeEnemiesOutside();
         SpawnEnemiesOutside();
