@@ -247,7 +247,7 @@ namespace LethalDirector.Example
             foreach (SteamValveHazard v in UnityEngine.Object.FindObjectsOfType<SteamValveHazard>())
                 sb.AppendLine($"[GAME] valve pos {v.transform.position} burst {v.valveHasBurst}");
             foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
-                sb.AppendLine($"[GAME] item #{g.NetworkObjectId} {g.itemProperties.itemName} value {g.scrapValue} in ship {g.isInShipRoom}");
+                sb.AppendLine($"[GAME] item #{g.NetworkObjectId} {g.itemProperties.itemName} value {g.scrapValue} weight {g.itemProperties.weight:0.00} in ship {g.isInShipRoom}");
             if (AudioSource.Played.Count > 0)
                 sb.AppendLine("[GAME] sounds played " + string.Join(", ", AudioSource.Played));
             Console.Write(sb.ToString());
