@@ -7,14 +7,6 @@ namespace LethalDirector.Tests
     /// <summary>The jobs run from the Director menu: director choice, camera, spawning, tricks, match, shop, settings.</summary>
     public class MenuTests
     {
-        /// <summary>A config folder whose file already holds these lines, as a user would have edited it.</summary>
-        private static string Config(string lines)
-        {
-            string dir = ExampleRun.NewConfigDir();
-            File.WriteAllText(Path.Combine(dir, "Lordevia.LethalDirector_1v1.cfg"), lines.Replace("\r", ""));
-            return dir;
-        }
-
         private const string Rich = "[Economy]\nCreditMultiplier = 10\nMoonPowerDivisor = 5\n[Match]\nGracePeriodSeconds = 0\n";
 
         [Fact]
@@ -91,7 +83,7 @@ click Director
 click Buy Hoarding bug
 click Buy MouthDog
 frames 300
-game", Config(Rich));
+game", ExampleRun.Config(Rich));
 
             Assert.Contains("[Director] Scheduled inside spawn: Hoarding bug (OffMoon=False) at vent #0.", output);
             // After the vent delay the monster stands at the vent's floor node.
@@ -117,7 +109,7 @@ click Burst steam valves
 click Ambient sound
 click Meteor shower
 frames 5
-game", Config(Rich));
+game", ExampleRun.Config(Rich));
 
             Assert.Contains("power off", output);
             // A second blackout changes nothing, so it is not played (nor paid).
@@ -147,7 +139,7 @@ frames 1900
 land
 scrap 60
 leave
-screen", Config("[Match]\nQuotaTarget = 50\nDaysPerQuota = 1\n"));
+screen", ExampleRun.Config("[Match]\nQuotaTarget = 50\nDaysPerQuota = 1\n"));
 
             Assert.Contains("[Match] Quota 1: routing to", output);
             Assert.Contains("[TIP] ROUTE LOCKED", output);

@@ -39,8 +39,8 @@ sleep 1000
 press F
 click Make Client director
 click Start match
-sleep 1500", @"
-sleep 2000
+sleep 2000", @"
+sleep 3500
 press F
 screen");
 

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -7,13 +6,6 @@ namespace LethalDirector.Tests
     /// <summary>Job 14: each upgrade bought in the shop has its effect; job 20: the director's HUD shows them.</summary>
     public class UpgradeTests
     {
-        private static string Config(string lines)
-        {
-            string dir = ExampleRun.NewConfigDir();
-            File.WriteAllText(Path.Combine(dir, "Lordevia.LethalDirector_1v1.cfg"), lines.Replace("\r", ""));
-            return dir;
-        }
-
         private static string Buy(params string[] names) => "click Buy " + string.Join("\nclick Buy ", names);
 
         [Fact]
@@ -32,7 +24,7 @@ damage 0 30 Unknown
 scrap 100
 frames 1
 game
-leave", Config("[Shop]\nPointsPerDay = 20\n"));
+leave", ExampleRun.Config("[Shop]\nPointsPerDay = 20\n"));
 
             foreach (string item in new[] { "Shotgun", "Jetpack", "Shovel", "Pro-flashlight" })
                 Assert.Contains(" " + item + " value 0", output);
@@ -64,7 +56,7 @@ frames 2
 damage 1 20 Unknown
 click Director
 screen
-game", Config("[Shop]\nPointsPerDay = 20\n[Match]\nQuota1Moons = Experimentation\n"));
+game", ExampleRun.Config("[Shop]\nPointsPerDay = 20\n[Match]\nQuota1Moons = Experimentation\n"));
 
             Assert.Contains("quota 0 / 1150", output);
             Assert.Contains("[GAME] Map objects TurretContainer: 3.75.", output);
