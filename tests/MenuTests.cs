@@ -139,9 +139,9 @@ frames 1900
 land
 scrap 60
 leave
-screen", ExampleRun.Config("[Match]\nQuotaTarget = 50\nDaysPerQuota = 1\n"));
+screen", ExampleRun.Config("[Match]\nQuotaTarget = 50\nDaysPerQuota = 1\nQuota1Moons = Vow\n"));
 
-            Assert.Contains("[Match] Quota 1: routing to", output);
+            Assert.Contains("[Match] Quota 1: routing to 31 Vow.", output);
             Assert.Contains("[TIP] ROUTE LOCKED", output);
             Assert.Contains("[TIP] SCRAP DELIVERED: +80 to the quota", output);
             Assert.Contains("QUOTA 1 RECAP  ·  Host takes it | Sold 80 / 50", output);
