@@ -110,7 +110,9 @@ public class StartOfRound : NetworkBehaviour
         allPlayersDead = false;
         livingPlayers = 0;
         foreach (PlayerControllerB p in allPlayerScripts) if (p != null && p.isPlayerControlled && !p.isPlayerDead) livingPlayers++;
-        if (IsServer) RoundManager.Instance.LoadNewLevel(randomMapSeed++, currentLevel);
+        // Every peer moves on to the seed the server used, so all roll the same weather later.
+        if (IsServer) RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
+        randomMapSeed++;
         RoundManager.Instance.FinishGeneratingNewLevelClientRpc();
         shipHasLanded = true;
     }
