@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -15,13 +14,6 @@ namespace LethalDirector.Tests
 
         /// <summary>The parts of an output that follow each "game" command.</summary>
         private static string[] Games(string output) => output.Split("> game").Skip(1).ToArray();
-
-        private static string Config(string text)
-        {
-            string dir = ExampleRun.NewConfigDir();
-            File.WriteAllText(Path.Combine(dir, "Lordevia.LethalDirector_1v1.cfg"), text);
-            return dir;
-        }
 
         /// <summary>A host, then clients started one after the other once the host has run for a while.</summary>
         private static string[] Late(string hostConfig, string hostScript, params (int delayMs, string script)[] clients)
@@ -185,7 +177,7 @@ game"));
         {
             // The second client (id 2) also plays the "Client" slot, so it believes it directs
             // while the director is client 1.
-            string config = Config("[Match]\nGracePeriodSeconds = 0\n[Shop]\nItemCost = 0\n[Economy]\nCreditMultiplier = 10\n");
+            string config = ExampleRun.Config("[Match]\nGracePeriodSeconds = 0\n[Shop]\nItemCost = 0\n[Economy]\nCreditMultiplier = 10\n");
             string[] outputs = Late(config, @"
 sleep 1500
 press F
