@@ -234,7 +234,7 @@ namespace LethalDirector.Example
             sb.AppendLine("[GAME] weather " + string.Join(", ", r.levels.Select(l => l.PlanetName.Split(' ').Last() + "=" + l.currentWeather)));
             sb.AppendLine($"[GAME] quota {t.quotaFulfilled} / {t.profitQuota}, days left {t.daysUntilDeadline}, terminal credits {_world.Terminal.groupCredits}, power {(_world.RoundManager.powerOn ? "on" : "off")}");
             foreach (PlayerControllerB p in r.allPlayerScripts)
-                sb.AppendLine($"[GAME] player {p.playerClientId} {p.playerUsername} pos {p.transform.position} health {p.health} speed {p.movementSpeed:0.00} dead {p.isPlayerDead} visible {p.thisPlayerModel.enabled}");
+                sb.AppendLine($"[GAME] player {p.playerClientId} {p.playerUsername} pos {p.transform.position} health {p.health} speed {p.movementSpeed:0.00} dead {p.isPlayerDead} visible {p.thisPlayerModel.enabled} disableMoveInput {p.disableMoveInput}");
             foreach (EnemyAI e in UnityEngine.Object.FindObjectsOfType<EnemyAI>())
                 sb.AppendLine($"[GAME] enemy #{e.NetworkObjectId} {e.enemyType.enemyName} pos {e.transform.position} destination {e.destination} target {(e.targetPlayer != null ? e.targetPlayer.playerUsername : "none")} owner {e.OwnerClientId} dead {e.isEnemyDead}");
             foreach (EnemyAINestSpawnObject n in UnityEngine.Object.FindObjectsOfType<EnemyAINestSpawnObject>())
@@ -248,6 +248,11 @@ namespace LethalDirector.Example
                 sb.AppendLine($"[GAME] valve pos {v.transform.position} burst {v.valveHasBurst}");
             foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
                 sb.AppendLine($"[GAME] item #{g.NetworkObjectId} {g.itemProperties.itemName} value {g.scrapValue} in ship {g.isInShipRoom}");
+            foreach (Light l in UnityEngine.Object.FindObjectsOfType<Light>())
+                sb.AppendLine($"[GAME] light {l.gameObject.name} on {l.enabled}");
+            // Overlays the plug-in draws (vent and monster/survivor highlights), with their colour.
+            foreach (Renderer o in UnityEngine.Object.FindObjectsOfType<Renderer>().Where(o => o.gameObject.name.StartsWith("LethalDirector_")))
+                sb.AppendLine($"[GAME] overlay {o.gameObject.name} on {o.transform.root.gameObject.name} shown {o.enabled} colour {o.sharedMaterial?.color}");
             if (AudioSource.Played.Count > 0)
                 sb.AppendLine("[GAME] sounds played " + string.Join(", ", AudioSource.Played));
             Console.Write(sb.ToString());

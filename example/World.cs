@@ -214,8 +214,8 @@ namespace LethalDirector.Example
                 Place("Spawn3", new Vector3(1f, 0f, -1f), ship.transform).transform
             };
 
-            // Outside AI nodes: one near the ship, the others far from it.
-            Vector3[] nodes = { new Vector3(8f, 0f, 8f), new Vector3(60f, 0f, 0f), new Vector3(0f, 0f, 80f), new Vector3(-70f, 0f, 20f), new Vector3(30f, 0f, -90f), new Vector3(-90f, 0f, -60f) };
+            // Outside AI nodes: one near the ship, the others far from it (two of them 14 m apart).
+            Vector3[] nodes = { new Vector3(8f, 0f, 8f), new Vector3(60f, 0f, 0f), new Vector3(70f, 0f, 10f), new Vector3(0f, 0f, 80f), new Vector3(-70f, 0f, 20f), new Vector3(30f, 0f, -90f), new Vector3(-90f, 0f, -60f) };
             var nodeObjects = new List<GameObject>();
             foreach (Vector3 p in nodes)
             {
