@@ -62,6 +62,12 @@ namespace LethalDirector.Example
                 return;
             }
             network.SpawnSceneObjects();
+            // Each player owns its own player object, so its moves reach the other peers.
+            network.OnClientConnectedCallback += id =>
+            {
+                if (_isHost && id > 0 && id < (ulong)_world.Players.Length)
+                    _world.Players[id].NetworkObject.ChangeOwnership(id);
+            };
             // Game events raised on the host reach the clients, as the game's own RPCs would.
             network.CustomMessagingManager.RegisterNamedMessageHandler(GameEventMessage, (sender, reader) =>
             {
