@@ -334,7 +334,13 @@ namespace LethalDirector
                 if (WasKeyPressedThisFrame(ConfigManager.SlowKey.Value))
                     UpgradeManager.RequestSlow();
 
-                HandleFreeFly(player);
+                if (WasKeyPressedThisFrame(ConfigManager.PossessKey.Value))
+                    PossessionManager.HandlePossessKey(player);
+
+                if (PossessionManager.IsPossessing)
+                    PossessionManager.UpdateDirector(player);
+                else
+                    HandleFreeFly(player);
             }
 
             // Positions below y = -80 count as inside the facility; TeleportToPosition uses the

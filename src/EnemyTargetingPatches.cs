@@ -25,6 +25,7 @@ namespace LethalDirector
             TryPatch(harmony, typeof(EnemyAI), "Update", prefix: nameof(PrefixEnemyUpdate), postfix: null);
             TryPatch(harmony, typeof(EnemyAI), "Update", prefix: null, postfix: nameof(PostfixEnemyUpdateOrders));
             TryPatch(harmony, typeof(RoundManager), "PlayAudibleNoise", prefix: nameof(PrefixPlayAudibleNoise), postfix: null);
+            TryPatch(harmony, typeof(EnemyAI), "ChangeOwnershipOfEnemy", prefix: nameof(PrefixChangeOwnershipOfEnemy), postfix: null);
         }
 
         /// <summary>
@@ -106,6 +107,13 @@ namespace LethalDirector
         public static void PostfixEnemyUpdateOrders(EnemyAI __instance)
         {
             EnemyCommandManager.ApplyToEnemy(__instance);
+            PossessionManager.ApplyToEnemy(__instance);
+        }
+
+        /// <summary>A possessed enemy only changes owner to the DIRECTOR's client.</summary>
+        public static bool PrefixChangeOwnershipOfEnemy(EnemyAI __instance, ulong newOwnerClientId)
+        {
+            return PossessionManager.AllowOwnershipChange(__instance, newOwnerClientId);
         }
 
         /// <summary>

@@ -260,12 +260,10 @@ namespace LethalDirector
         /// <summary>Libère la possession (hôte uniquement) et la diffuse à tous.</summary>
         public static void ServerRelease()
         {
-            // The id is copied before it is cleared, so the broadcast can name the monster being
-            // released.
+            // The broadcast clears the state on the host too (ApplyRemoteState), so a host
+            // director also gets the leave message.
             if (!NetworkSync.IsHost || !IsPossessing) return;
             ulong id = PossessedEnemyId;
-            IsPossessing = false;
-            PossessedEnemyId = 0;
             NetworkSync.BroadcastPossession(false, id);
         }
 
