@@ -337,11 +337,12 @@ namespace LethalDirector
                 if (WasKeyPressedThisFrame(ConfigManager.PossessKey.Value))
                     PossessionManager.HandlePossessKey(player);
 
-                if (PossessionManager.IsPossessing)
-                    PossessionManager.UpdateDirector(player);
-                else
+                if (!PossessionManager.IsPossessing)
                     HandleFreeFly(player);
             }
+
+            if (PossessionManager.IsPossessing)
+                PossessionManager.UpdateDirector(player);
 
             // Positions below y = -80 count as inside the facility; TeleportToPosition uses the
             // same threshold.

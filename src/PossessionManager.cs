@@ -263,8 +263,7 @@ namespace LethalDirector
             // The broadcast clears the state on the host too (ApplyRemoteState), so a host
             // director also gets the leave message.
             if (!NetworkSync.IsHost || !IsPossessing) return;
-            ulong id = PossessedEnemyId;
-            NetworkSync.BroadcastPossession(false, id);
+            NetworkSync.BroadcastPossession(false, PossessedEnemyId);
         }
 
         public static void ApplyRemoteState(bool possessing, ulong enemyId)
