@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -7,13 +6,6 @@ namespace LethalDirector.Tests
     /// <summary>Job 9 (orders): G selects a monster and sends it to a spot, H cancels.</summary>
     public class OrderTests
     {
-        private static string ConfigWith(string lines)
-        {
-            string config = ExampleRun.NewConfigDir();
-            File.WriteAllText(Path.Combine(config, "Lordevia.LethalDirector_1v1.cfg"), lines);
-            return config;
-        }
-
         [Fact]
         public void SelectedMonsterWalksToTheAimedSpotUntilCancelled()
         {
@@ -37,7 +29,7 @@ press G
 frames 60
 game
 press H
-screen", ConfigWith("[Economy]\nCreditMultiplier = 10\n\n[Match]\nGracePeriodSeconds = 0\n"));
+screen", ExampleRun.Config("[Economy]\nCreditMultiplier = 10\n\n[Match]\nGracePeriodSeconds = 0\n"));
 
             Assert.Contains("[Toast] Hoarding bug selected", output);
             Assert.Single(Regex.Matches(output, @"\[Director\] Order: Hoarding bug -> \(-10\.00, -200\.00, 0\.00\) \(10 cr\)"));
@@ -71,7 +63,7 @@ look -10 -200 0
 press G
 frames 600
 press G
-press G", ConfigWith("[Spawning]\nVentSpawnDelaySeconds = 0.5\n\n[Match]\nGracePeriodSeconds = 0\n"));
+press G", ExampleRun.Config("[Spawning]\nVentSpawnDelaySeconds = 0.5\n\n[Match]\nGracePeriodSeconds = 0\n"));
 
             Assert.Contains("[Toast] (!) No enemy nearby", output);
             Assert.Contains("[Toast] (!) No valid destination here", output);

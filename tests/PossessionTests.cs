@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace LethalDirector.Tests
@@ -66,9 +65,7 @@ press P");
         [Fact]
         public void PossessionIsRefusedWithoutAimUpgradeOrDuringGrace()
         {
-            string config = ExampleRun.NewConfigDir();
-            File.WriteAllText(Path.Combine(config, "Lordevia.LethalDirector_1v1.cfg"),
-                "[Economy]\nCreditMultiplier = 10\n\n[Match]\nGracePeriodSeconds = 0\nRandomMoons = false\n");
+            string config = ExampleRun.Config("[Economy]\nCreditMultiplier = 10\n\n[Match]\nGracePeriodSeconds = 0\nRandomMoons = false\n");
             string output = ExampleRun.Host(@"
 press F
 click Make Host director
