@@ -21,7 +21,7 @@ namespace LethalDirector
             TryPatch(harmony, typeof(EnemyAI), "TargetClosestPlayer", prefix: null, postfix: nameof(PostfixTargetClosestPlayer));
             TryPatch(harmony, typeof(EnemyAI), "SetMovingTowardsTargetPlayer", prefix: nameof(PrefixSetMovingTowardsTargetPlayer), postfix: null);
             // Update is patched twice. The prefix clears a director target before the AI runs, and
-            // the postfix applies orders after it.
+            // the postfix applies orders and possession after it.
             TryPatch(harmony, typeof(EnemyAI), "Update", prefix: nameof(PrefixEnemyUpdate), postfix: null);
             TryPatch(harmony, typeof(EnemyAI), "Update", prefix: null, postfix: nameof(PostfixEnemyUpdateOrders));
             TryPatch(harmony, typeof(RoundManager), "PlayAudibleNoise", prefix: nameof(PrefixPlayAudibleNoise), postfix: null);
