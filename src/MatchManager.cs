@@ -9,15 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using Object = UnityEngine.Object;
 
 namespace LethalDirector
 {

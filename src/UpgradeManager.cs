@@ -13,10 +13,7 @@ using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
-
-using Random = UnityEngine.Random;
 
 namespace LethalDirector
 {

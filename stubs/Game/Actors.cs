@@ -94,13 +94,6 @@ namespace GameNetcodeStuff
             transform.position = pos;
             if (enableController && thisController != null) thisController.enabled = true;
         }
-
-        /// <summary>A step on the ground: the game plays the footstep and makes noise around it.</summary>
-        public void TakeStep()
-        {
-            PlayFootstepSound();
-            RoundManager.Instance?.PlayAudibleNoise(transform.position, 10f, 0.5f);
-        }
     }
 }
 
