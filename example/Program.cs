@@ -75,6 +75,15 @@ namespace LethalDirector.Example
                 if (!_isHost) Execute(line, false);
             });
 
+            // The game tells the clients when the server routes the ship, as ChangeLevelClientRpc would.
+            int routedLevel = _world.Round.currentLevelID;
+            EngineLoop.AfterUpdate += () =>
+            {
+                if (!_isHost || _world.Round.currentLevelID == routedLevel) return;
+                routedLevel = _world.Round.currentLevelID;
+                Forward("route " + _world.Round.currentLevel.PlanetName.Split(' ').Last());
+            };
+
             BepInEx.Paths.ConfigPath = configDir;
             BepInEx.Bootstrap.Chainloader.LoadPlugin(typeof(Plugin));
             Console.WriteLine("[example] " + (isHost ? "host" : "client " + network.LocalClientId) + " ready on 127.0.0.1:" + port);
@@ -199,7 +208,6 @@ namespace LethalDirector.Example
                         ?? throw new ArgumentException("no such moon");
                     if (_isHost) round.ChangeLevelServerRpc(level.levelID, _world.Terminal.groupCredits);
                     else if (!typed) SetLevel(level.levelID);
-                    forward = "route " + round.currentLevel.PlanetName.Split(' ').Last();
                     break;
                 case "deadline": round.FirePlayersAfterDeadlineClientRpc(); break;
                 case "newquota": _world.Time.SetNewProfitQuota(); break;
@@ -214,13 +222,16 @@ namespace LethalDirector.Example
                     go.GetComponent<NetworkObject>().Spawn();
                     return;
             }
-            if (typed && _isHost && a[0] != "scrap")
+            if (typed && _isHost && a[0] != "scrap" && a[0] != "route")
+                Forward(forward);
+        }
+
+        private static void Forward(string line)
+        {
+            using (var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 4096))
             {
-                using (var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 4096))
-                {
-                    writer.WriteValueSafe(forward);
-                    NetworkManager.Singleton?.CustomMessagingManager?.SendNamedMessageToAll(GameEventMessage, writer, NetworkDelivery.Reliable);
-                }
+                writer.WriteValueSafe(line);
+                NetworkManager.Singleton?.CustomMessagingManager?.SendNamedMessageToAll(GameEventMessage, writer, NetworkDelivery.Reliable);
             }
         }
 

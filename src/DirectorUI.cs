@@ -342,7 +342,9 @@ namespace LethalDirector
         {
             if (!MatchManager.IsMatchActive)
                 return;
-            string moon = MatchManager.ForcedLevelId >= 0 ? MatchManager.GetLevelName(MatchManager.ForcedLevelId) : "-";
+            // Clients are not told the drawn moon; once routed, it is the current one.
+            string moon = MatchManager.ForcedLevelId >= 0 ? MatchManager.GetLevelName(MatchManager.ForcedLevelId)
+                : StartOfRound.Instance?.currentLevel != null ? StartOfRound.Instance.currentLevel.PlanetName : "-";
             GUI.Label(new Rect(Screen.width * 0.5f - 300f, 8f, 600f, 24f),
                 "Quota " + MatchManager.RoundNumber + " of " + MatchManager.MaxRounds
                 + "  ·  Score " + MatchManager.SurvivorWins + " - " + MatchManager.DirectorWins
