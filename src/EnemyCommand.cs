@@ -105,11 +105,6 @@ namespace LethalDirector
             // This runs every frame for every enemy, so it exits early when no orders exist.
             if (_commands.Count == 0 || enemy == null)
                 return;
-            // Only the owner prunes expired, dead or arrived entries. On other peers those entries
-            // stay until a cancel or ClearAll.
-            if (!enemy.IsOwner)
-                return; // the host/owner drives the enemy and replicates its movement
-
             ulong id = enemy.NetworkObjectId;
             if (!_commands.TryGetValue(id, out EnemyCommand cmd))
                 return;
@@ -127,6 +122,9 @@ namespace LethalDirector
                 _commands.Remove(id); // arrived
                 return;
             }
+            // Every peer prunes expired, dead or arrived entries; only the owner steers.
+            if (!enemy.IsOwner)
+                return; // the host/owner drives the enemy and replicates its movement
 
             // Force the order, overriding the enemy's own targeting (its patches also
             // neutralize the DIRECTOR-player aggression). The move itself is its normal AI.

@@ -343,6 +343,8 @@ namespace LethalDirector
             IsMatchActive = false;
             MatchWinner = RoundWinner.None;
             RecapShownAt = -1f;
+            // With no match, BadWeather counts 0: every peer gets the game's own weather back.
+            UpgradeManager.RefreshForcedWeatherHost();
             Plugin.Log.LogInfo("[Match] Match aborted by host.");
             NetworkSync.BroadcastMatchState(false, false, 0);
         }

@@ -102,6 +102,7 @@ namespace LethalDirector
             ConfigManager.ResetHostSync();
             MatchManager.ResetLocal();
             UpgradeManager.ResetLocal();
+            DirectorManager.SetDirectorClientId(DirectorManager.NoDirectorId);
         }
 
         /// <summary>

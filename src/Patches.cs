@@ -42,7 +42,7 @@ namespace LethalDirector
         public static void PrefixDisconnect()
         {
             // As a prefix, this clears the director state before the game's own disconnect code
-            // runs. It passes false, while the ship-departure hooks pass true.
+            // runs. It passes false, while the ship-departure hook ShipLeave passes true.
             DirectorManager.OnReturnToOrbit(false);
             NetworkSync.Reset();
         }
@@ -80,7 +80,8 @@ namespace LethalDirector
 
         /// <summary>
         /// The order here is fixed: ship scrap is deposited first, then the day is closed, and only
-        /// then does director state return to orbit.
+        /// then does director state return to orbit. The day's director totals were already added
+        /// at ShipLeave, so this passes false and they are not counted twice.
         /// </summary>
         [HarmonyPatch(typeof(StartOfRound), "ShipHasLeft")]
         [HarmonyPostfix]
@@ -88,7 +89,7 @@ namespace LethalDirector
         {
             MatchManager.DepositShipScrapHost();
             MatchManager.OnDayEndedHost();
-            DirectorManager.OnReturnToOrbit(true);
+            DirectorManager.OnReturnToOrbit(false);
         }
 
         // -------------------------------------------------------

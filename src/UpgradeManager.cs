@@ -420,6 +420,7 @@ namespace LethalDirector
             PossessionsUsed = 0;
             _purchasedItems.Clear();
             RefreshForcedWeatherHost();
+            NetworkSync.BroadcastUpgradeState(ulong.MaxValue, UpgradeSide.Survivor, -1, 0);
         }
 
         // called when a new quota cycle starts: the upgrades bought for the previous quotas

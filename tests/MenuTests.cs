@@ -150,6 +150,31 @@ screen", ExampleRun.Config("[Match]\nQuotaTarget = 50\nDaysPerQuota = 1\nQuota1M
         }
 
         [Fact]
+        public void RecapCountsEachDaysSpawnsAndCreditsOnce()
+        {
+            string output = ExampleRun.Host(@"
+press F
+click Make Host director
+click Start match
+land
+hour 12
+frames 600
+click Director
+click Buy Hoarding bug
+click Buy Centipede
+click Ambient sound
+leave
+screen
+frames 1900
+deadline
+screen", ExampleRun.Config("[Economy]\nCreditMultiplier = 10\n\n[Match]\nGracePeriodSeconds = 0\nDaysPerQuota = 1\n"));
+
+            Assert.Contains("QUOTA 1 RECAP  ·  Host takes it | Sold 0 / 1000 | Enemies spawned 2  ·  Credits spent 83 |", output);
+            // Quota 2 never landed: nothing of quota 1's last day is carried into it.
+            Assert.Contains("QUOTA 2 RECAP  ·  Host takes it | Sold 0 / 1000 | Enemies spawned 0  ·  Credits spent 0 |", output);
+        }
+
+        [Fact]
         public void ShopUpgradesApplyUntilTheQuotaEndsAndPointsStay()
         {
             string output = ExampleRun.Host(@"

@@ -72,5 +72,47 @@ press G", ExampleRun.Config("[Spawning]\nVentSpawnDelaySeconds = 0.5\n\n[Match]\
             Assert.Contains("[Toast] (!) Orders on cooldown", output);
             Assert.Single(Regex.Matches(output, @"\[Director\] Order: Hoarding bug"));
         }
+
+        [Fact]
+        public void ClientDirectorsOrderEndsOnItsOwnScreenOnArrival()
+        {
+            var (host, client) = ExampleRun.Pair(@"
+press F
+click Make Client director
+click Settings
+click GracePeriodSeconds -
+click GracePeriodSeconds -
+click GracePeriodSeconds -
+click GracePeriodSeconds -
+click GracePeriodSeconds -
+press F
+sleep 3000
+land
+hour 12
+frames 2400
+sleep 20000", @"
+sleep 4500
+tp -30 -195 10
+sleep 300
+press F
+click Director
+click Buy Hoarding bug
+press F
+sleep 5000
+look -30 -199 2
+press G
+sleep 300
+look -10 -200 0
+press G
+sleep 9000
+screen
+game");
+
+            Assert.Contains("[Director] Order: Hoarding bug -> (-10.00, -200.00, 0.00) (10 cr).", host);
+            // Arrived on the client too, which drops its copy of the order although the host owns the monster.
+            Assert.Contains("Hoarding bug pos (-10.00, -200.00, 0.00)", client);
+            Assert.Contains("Orders 0 active", client);
+            Assert.Contains("Box: Hoarding bug (selected)", client);
+        }
     }
 }

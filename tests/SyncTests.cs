@@ -247,6 +247,7 @@ game");
             Assert.DoesNotContain("Quota 1 of 3", parts[1]);
             Assert.Contains("weather Experimentation=Rainy, Assurance=Eclipsed, Vow=None", parts[1]);
             Assert.Contains("terminal credits 250", parts[1]);
+            Assert.Contains("Director: None", parts[1]);
         }
 
         [Fact]
@@ -284,6 +285,45 @@ screen");
             Assert.Contains("[Shop] Survivor bought Appraiser (x1).", output);
             Assert.DoesNotContain("bought Quick feet", output);
             Assert.Contains("SURVIVOR SHOP  ·  0 point(s)", output);
+        }
+
+        [Fact]
+        public void AbortRestoresTheGamesWeatherAndANewMatchClearsTheClientsShop()
+        {
+            var (host, client) = ExampleRun.Pair(@"
+press F
+click Make Host director
+click Start match
+click Shop
+click Buy Bad omen
+sleep 5000
+click Match
+click Abort match
+frames 1
+game
+click Settings
+click PointsPerDay -
+click Match
+click Start match
+sleep 4000", @"
+sleep 4000
+press F
+click Shop
+click Buy Quick feet
+sleep 1000
+game
+sleep 3000
+game
+screen");
+
+            const string GameWeather = "weather Experimentation=Rainy, Assurance=Eclipsed, Vow=None, Offense=Rainy, March=None";
+            Assert.Contains(GameWeather, Games(host)[0]);
+            string[] games = Games(client);
+            Assert.Contains(ForcedWeather, games[0]);
+            Assert.Contains("speed 5.75", games[0]);
+            Assert.Contains(GameWeather, games[1]);
+            // The new match, with no points to grant, still sends the cleared shop.
+            Assert.Contains("Quick feet x0", games[1]);
         }
     }
 }
