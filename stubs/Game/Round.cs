@@ -339,7 +339,8 @@ public class TimeOfDay : NetworkBehaviour
     public int quotaFulfilled;
     public int timesFulfilledQuota;
     public float timeUntilDeadline = 1800f * 4;
-    public int daysUntilDeadline = 3;
+    /// <summary>Days left before the deadline, worked out of timeUntilDeadline, which holds one day more.</summary>
+    public int daysUntilDeadline => Mathf.Max(0, (int)(timeUntilDeadline / totalTime) - 1);
     public float meteorShowerAtTime = -1f;
     public bool meteorShowerActive;
     public bool meteorShowerOccurred;
@@ -377,7 +378,6 @@ public class TimeOfDay : NetworkBehaviour
         meteorShowerActive = false;
         meteorShowerOccurred = false;
         meteorShowerAtTime = -1f;
-        daysUntilDeadline = Mathf.Max(0, daysUntilDeadline - 1);
         timeUntilDeadline = Mathf.Max(0f, timeUntilDeadline - totalTime);
     }
 
@@ -402,7 +402,6 @@ public class TimeOfDay : NetworkBehaviour
 
     private void ResetDeadline()
     {
-        daysUntilDeadline = 3;
         timeUntilDeadline = totalTime * 4;
         UpdateProfitQuotaCurrentTime();
     }
