@@ -209,8 +209,17 @@ namespace LethalDirector.Example
                     if (_isHost) round.ChangeLevelServerRpc(level.levelID, _world.Terminal.groupCredits);
                     else if (!typed) SetLevel(level.levelID);
                     break;
-                case "deadline": round.FirePlayersAfterDeadlineClientRpc(); break;
-                case "newquota": _world.Time.SetNewProfitQuota(); break;
+                // A call that the host's patch skipped never reaches the clients.
+                case "deadline":
+                    int fired = round.timesFired;
+                    round.FirePlayersAfterDeadlineClientRpc();
+                    if (round.timesFired == fired) return;
+                    break;
+                case "newquota":
+                    int met = _world.Time.timesFulfilledQuota;
+                    _world.Time.SetNewProfitQuota();
+                    if (_world.Time.timesFulfilledQuota == met) return;
+                    break;
                 case "scrap":
                     if (!_isHost) { Console.WriteLine("[example] scrap is placed by the host"); return; }
                     Item item = _world.ScrapItems[Mathf.Abs(int.Parse(a[1])) % _world.ScrapItems.Length];

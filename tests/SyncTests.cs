@@ -143,6 +143,30 @@ game");
         }
 
         [Fact]
+        public void ClientFollowsTheHostsFinalRulingAndTheDeadlineItSets()
+        {
+            var (host, client) = ExampleRun.Pair(@"
+press F
+click Make Host director
+click Start match
+land
+leave
+deadline
+frames 1900
+deadline
+game
+sleep 4000", @"
+sleep 4000
+game");
+
+            Assert.Contains("[Match] Match over -> Director.", host);
+            // The host's skipped calls stay on the host; both show the deadline the match set.
+            Assert.Contains("quota 0 / 1000, days left 3,", Games(host)[0]);
+            Assert.Contains("quota 0 / 1000, days left 3,", Games(client)[0]);
+            Assert.DoesNotContain("FIRED", client);
+        }
+
+        [Fact]
         public void ClientJoiningMidMatchGetsTheHostsState()
         {
             string[] outputs = Late(null, @"

@@ -92,6 +92,8 @@ public class StartOfRound : NetworkBehaviour
     public int livingPlayers;
     public bool allPlayersDead;
     public int randomMapSeed = 1;
+    /// <summary>Times the crew was fired, so a host can tell the call ran.</summary>
+    public int timesFired;
 
     private void Awake() => Instance = this;
 
@@ -191,6 +193,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FirePlayersAfterDeadlineClientRpc(int[] endGameStats = null, bool abridgedVersion = false)
     {
+        timesFired++;
         HUDManager.Instance?.DisplayTip("FIRED", "The crew missed the deadline and is fired.", true);
         TimeOfDay.Instance?.ResetQuota();
     }
