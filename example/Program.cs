@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -158,7 +159,15 @@ namespace LethalDirector.Example
                     Transform cam = local.gameplayCamera.transform;
                     cam.rotation = Quaternion.LookRotation(V(a) - cam.position);
                     break;
-                case "tp": local.transform.position = V(a); break;
+                case "tp":
+                    PlayerControllerB moved = a.Length > 4 ? _world.Players[int.Parse(a[4])] : local;
+                    moved.transform.position = V(a);
+                    // Below ground is inside the facility, as its entrances would tell the game.
+                    moved.isInsideFactory = moved.transform.position.y < World.FacilityY / 2f;
+                    break;
+                case "act": Act(_world.Players[int.Parse(a[1])], a[2]); break;
+                case "enemy": Enemy(a, typed); break;
+                case "noise": _world.RoundManager.PlayAudibleNoise(V(a)); break;
                 case "click":
                     GUI.QueueClick(line.Substring(6));
                     Frame();
@@ -235,6 +244,50 @@ namespace LethalDirector.Example
                 Forward(forward);
         }
 
+        /// <summary>What the game calls when a player acts; each runs on the peer where it is typed.</summary>
+        private static void Act(PlayerControllerB p, string action)
+        {
+            switch (action)
+            {
+                case "step": p.PlayFootstepSound(); break;
+                case "interact":
+                    // The trigger the player aims at: here one within 3 m.
+                    p.hoveringOverTrigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>().FirstOrDefault(t => Vector3.Distance(t.transform.position, p.transform.position) <= 3f);
+                    p.Interact_performed(default);
+                    break;
+                case "grab": p.BeginGrabObject(); break;
+                case "swing": (p.ItemSlots.OfType<Shovel>().FirstOrDefault() ?? throw new ArgumentException("no shovel held")).HitShovel(); break;
+                case "mine":
+                    // The engine's physics: the player's collider enters a mine under its feet, then leaves it.
+                    foreach (Landmine mine in UnityEngine.Object.FindObjectsOfType<Landmine>().Where(m => Vector3.Distance(m.transform.position, p.transform.position) < 1f))
+                        foreach (string message in new[] { "OnTriggerEnter", "OnTriggerExit" })
+                            typeof(Landmine).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mine, new object[] { p.thisController });
+                    break;
+                default: throw new ArgumentException("no such action");
+            }
+        }
+
+        /// <summary>What a monster's AI and the game call on it; its death is passed on to the clients.</summary>
+        private void Enemy(string[] a, bool typed)
+        {
+            EnemyAI e = UnityEngine.Object.FindObjectsOfType<EnemyAI>().FirstOrDefault(x => a[1] == "#" + x.NetworkObjectId || x.enemyType.enemyName.IndexOf(a[1], StringComparison.OrdinalIgnoreCase) >= 0)
+                ?? throw new ArgumentException("no such monster");
+            switch (a[2])
+            {
+                case "look":
+                    e.seenPlayer = e.CheckLineOfSightForPlayer();
+                    e.seenClosestPlayer = e.CheckLineOfSightForClosestPlayer();
+                    break;
+                case "touch": e.touchedPlayer = e.MeetsStandardPlayerCollisionConditions(_world.Players[int.Parse(a[3])].thisController); break;
+                case "owner": e.ChangeOwnershipOfEnemy(ulong.Parse(a[3])); break;
+                case "kill":
+                    e.KillEnemy();
+                    if (typed && _isHost) Forward("enemy #" + e.NetworkObjectId + " kill");
+                    break;
+                default: throw new ArgumentException("no such action");
+            }
+        }
+
         private static void Forward(string line)
         {
             using (var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 4096))
@@ -260,9 +313,9 @@ namespace LethalDirector.Example
             sb.AppendLine("[GAME] weather " + string.Join(", ", r.levels.Select(l => l.PlanetName.Split(' ').Last() + "=" + l.currentWeather)));
             sb.AppendLine($"[GAME] quota {t.quotaFulfilled} / {t.profitQuota}, days left {t.daysUntilDeadline}, terminal credits {_world.Terminal.groupCredits}, power {(_world.RoundManager.powerOn ? "on" : "off")}");
             foreach (PlayerControllerB p in r.allPlayerScripts)
-                sb.AppendLine($"[GAME] player {p.playerClientId} {p.playerUsername} pos {p.transform.position} health {p.health} speed {p.movementSpeed:0.00} dead {p.isPlayerDead} visible {p.thisPlayerModel.enabled} disableMoveInput {p.disableMoveInput}");
+                sb.AppendLine($"[GAME] player {p.playerClientId} {p.playerUsername} pos {p.transform.position} health {p.health} speed {p.movementSpeed:0.00} dead {p.isPlayerDead} visible {p.thisPlayerModel.enabled} disableMoveInput {p.disableMoveInput} footsteps {p.footstepsPlayed} grabs {p.objectsGrabbed}");
             foreach (EnemyAI e in UnityEngine.Object.FindObjectsOfType<EnemyAI>())
-                sb.AppendLine($"[GAME] enemy #{e.NetworkObjectId} {e.enemyType.enemyName} pos {e.transform.position} destination {e.destination} target {(e.targetPlayer != null ? e.targetPlayer.playerUsername : "none")} owner {e.OwnerClientId} dead {e.isEnemyDead}");
+                sb.AppendLine($"[GAME] enemy #{e.NetworkObjectId} {e.enemyType.enemyName} pos {e.transform.position} destination {e.destination} target {(e.targetPlayer != null ? e.targetPlayer.playerUsername : "none")} owner {e.OwnerClientId} dead {e.isEnemyDead} sees {e.seenPlayer?.playerUsername ?? "none"}, {e.seenClosestPlayer?.playerUsername ?? "none"} touches {e.touchedPlayer?.playerUsername ?? "none"} heard {e.heardNoiseAt?.ToString() ?? "none"}");
             foreach (EnemyAINestSpawnObject n in UnityEngine.Object.FindObjectsOfType<EnemyAINestSpawnObject>())
                 sb.AppendLine($"[GAME] nest {n.enemyType?.enemyName} pos {n.transform.position}");
             for (int i = 0; i < _world.RoundManager.allEnemyVents.Length; i++)
@@ -272,8 +325,14 @@ namespace LethalDirector.Example
             }
             foreach (SteamValveHazard v in UnityEngine.Object.FindObjectsOfType<SteamValveHazard>())
                 sb.AppendLine($"[GAME] valve pos {v.transform.position} burst {v.valveHasBurst}");
+            foreach (Turret tu in UnityEngine.Object.FindObjectsOfType<Turret>())
+                sb.AppendLine($"[GAME] turret pos {tu.transform.position} target {tu.targetPlayer?.playerUsername ?? "none"}");
+            foreach (Landmine m in UnityEngine.Object.FindObjectsOfType<Landmine>())
+                sb.AppendLine($"[GAME] mine pos {m.transform.position} exploded {m.hasExploded}");
+            foreach (InteractTrigger it in UnityEngine.Object.FindObjectsOfType<InteractTrigger>())
+                sb.AppendLine($"[GAME] trigger on {it.gameObject.name} interactions {it.timesInteracted}");
             foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
-                sb.AppendLine($"[GAME] item #{g.NetworkObjectId} {g.itemProperties.itemName} value {g.scrapValue} weight {g.itemProperties.weight:0.00} in ship {g.isInShipRoom}");
+                sb.AppendLine($"[GAME] item #{g.NetworkObjectId} {g.itemProperties.itemName} value {g.scrapValue} weight {g.itemProperties.weight:0.00} in ship {g.isInShipRoom}{(g is Shovel s ? " last hit force " + s.lastHitForce : "")}");
             foreach (Light l in UnityEngine.Object.FindObjectsOfType<Light>())
                 sb.AppendLine($"[GAME] light {l.gameObject.name} on {l.enabled}");
             // Overlays the plug-in draws (vent and monster/survivor highlights), with their colour.

@@ -9,8 +9,8 @@ namespace LethalDirector.Example
     /// <summary>
     /// The small world the game would load: nine moons, their monsters (an Old Bird with a nest
     /// among them), a facility under the surface with vents, valves, a breaker box, a turret and
-    /// a mine, the ship with its items, a terminal and two players. Every process builds it the
-    /// same way, in the same order, so scene network ids match.
+    /// a mine, the ship with its items, a terminal with its interact trigger and two players.
+    /// Every process builds it the same way, in the same order, so scene network ids match.
     /// </summary>
     public class World
     {
@@ -42,6 +42,7 @@ namespace LethalDirector.Example
             sound.ambienceAudio = systems.AddComponent<AudioSource>();
             Terminal = new GameObject("Terminal").AddComponent<Terminal>();
             Terminal.groupCredits = 250;
+            Terminal.gameObject.AddComponent<InteractTrigger>();
 
             BuildEnemyTypes();
             Round.levels = BuildMoons();

@@ -5,6 +5,27 @@ namespace LethalDirector.Tests
     /// <summary>Job 10 (possession): Puppet master lets the director take over and walk a monster.</summary>
     public class PossessionTests
     {
+        /// <summary>The host directs and has bought a Hoarding bug beside it, with Puppet master.</summary>
+        private const string HostBoughtAMonster = @"
+press F
+click Make Host director
+click Start match
+click Shop
+click Buy Puppet master
+press F
+land
+hour 12
+frames 240
+tp -30 -195 10
+press F
+click Director
+click Buy Hoarding bug
+press F
+frames 300
+";
+
+        private static string Config() => ExampleRun.Config("[Economy]\nCreditMultiplier = 10\n[Match]\nGracePeriodSeconds = 0\n");
+
         [Fact]
         public void ClientDirectorPossessesWalksAndReleasesTheAimedMonster()
         {
@@ -60,6 +81,42 @@ press P");
             Assert.Matches(@"Hoarding bug pos \(-30\.00, -200\.00, -\d\.\d\d\) destination \([^)]*\) target none owner 1 ", client);
             Assert.Contains("[Toast] You left the monster", client);
             Assert.Contains("[Toast] (!) Buy 'Puppet master' in the shop to possess a monster", client);
+        }
+
+        [Fact]
+        public void PossessedMonsterDeathEndsThePossession()
+        {
+            string output = ExampleRun.Host(HostBoughtAMonster + @"
+look -30 -199 2
+press P
+enemy Hoarding kill
+frames 1
+game
+screen", Config());
+
+            Assert.Contains("[Possess] Director possesses Hoarding bug", output);
+            Assert.Contains("[Toast] You left the monster", output);
+            Assert.Matches(@"Hoarding bug pos .* dead True ", output);
+            Assert.DoesNotContain("| Possessing", output.Substring(output.LastIndexOf("--- screen ---")));
+        }
+
+        [Fact]
+        public void PossessedMonsterChangesOwnerOnlyToTheDirector()
+        {
+            string output = ExampleRun.Host(HostBoughtAMonster + @"
+enemy Hoarding owner 1
+game
+look -30 -199 2
+press P
+game
+enemy Hoarding owner 1
+game", Config());
+
+            string[] games = output.Split("> game");
+            // A free monster goes to client 1; possessed, it comes to the director (the host, 0) and stays.
+            Assert.Matches(@"Hoarding bug .* owner 1 ", games[1]);
+            Assert.Matches(@"Hoarding bug .* owner 0 ", games[2]);
+            Assert.Matches(@"Hoarding bug .* owner 0 ", games[3]);
         }
 
         [Fact]

@@ -61,6 +61,61 @@ game");
         }
 
         [Fact]
+        public void GameCallsSpareTheDirectorButNotASurvivorInTheSamePlace()
+        {
+            string output = ExampleRun.Host(@"
+press F
+click Make Host director
+land
+scrap 100
+act 0 step
+act 0 interact
+act 0 grab
+game
+act 1 step
+act 1 interact
+act 1 grab
+hour 12
+frames 240
+tp 28 -200 -4
+click Director
+click Buy Hoarding bug
+press F
+frames 300
+enemy Hoarding look
+enemy Hoarding touch 0
+noise 28 -200 -3
+game
+noise 30 -200 0
+tp -20 -200 -20
+act 0 mine
+tp 28 -200 -4 1
+enemy Hoarding look
+enemy Hoarding touch 1
+game
+tp -20 -200 -20 1
+act 1 mine
+game", ExampleRun.Config("[Economy]\nCreditMultiplier = 10\n[Match]\nGracePeriodSeconds = 0\n"));
+
+            string[] games = Blocks(output).Where(b => b.StartsWith("game")).ToArray();
+            // In the ship, by the terminal and the scrap: the director makes no step, interaction or grab.
+            Assert.Matches(@"player 0 Host .* footsteps 0 grabs 0", games[0]);
+            Assert.Contains("trigger on Terminal interactions 0", games[0]);
+            Assert.Matches(@"player 1 Client .* footsteps 1 grabs 1", games[1]);
+            Assert.Contains("trigger on Terminal interactions 1", games[1]);
+            // In the facility: neither the monster nor the turret takes the director, and a noise
+            // 1 m from it goes unheard; a survivor at the same spot is seen, touched and targeted,
+            // and a noise 4.5 m from the director is heard.
+            Assert.Contains("sees none, none touches none heard none", games[1]);
+            Assert.Contains("turret pos (20.00, -200.00, -20.00) target none", games[1]);
+            Assert.Contains("sees Client, Client touches Client heard (30.00, -200.00, 0.00)", games[2]);
+            Assert.Contains("turret pos (20.00, -200.00, -20.00) target Client", games[2]);
+            // The director steps on and off the mine for nothing; the survivor sets it off.
+            Assert.Contains("exploded False", games[2]);
+            Assert.Contains("exploded True", games[3]);
+        }
+
+        [Fact]
         public void ClientDirectorCreditsFollowTheHourTheMoonAndTheHostsBalance()
         {
             var (_, client) = ExampleRun.Pair(@"

@@ -39,6 +39,30 @@ leave", ExampleRun.Config("[Shop]\nPointsPerDay = 20\n"));
         }
 
         [Fact]
+        public void HeavySwingRaisesTheHitForceOfTheSurvivorsShovel()
+        {
+            string output = ExampleRun.Host(@"
+press F
+click Make Client director
+click Start match
+click Shop
+click Buy Utility kit
+act 0 grab
+act 0 grab
+act 0 grab
+act 0 grab
+act 0 swing
+game
+click Buy Heavy swing
+act 0 swing
+game", ExampleRun.Config("[Shop]\nPointsPerDay = 20\n"));
+
+            string[] games = output.Split("> game");
+            Assert.Contains(" Shovel value 0 weight 1.10 in ship True last hit force 1", games[1]);
+            Assert.Contains(" Shovel value 0 weight 1.10 in ship True last hit force 2", games[2]);
+        }
+
+        [Fact]
         public void DirectorUpgradesChangePricesCreditsQuotaAndDamage()
         {
             string output = ExampleRun.Host(@"

@@ -80,14 +80,32 @@ namespace GameNetcodeStuff
             if (hoveringOverTrigger != null) hoveringOverTrigger.Interact(transform);
         }
 
+        /// <summary>Grabs what the player reaches for: here the nearest free item within 3 m.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BeginGrabObject()
         {
-            GrabObjectClientRpc(true, 0);
+            GrabbableObject item = null;
+            float reach = 3f;
+            foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
+            {
+                float d = Vector3.Distance(g.transform.position, transform.position);
+                if (!g.isHeld && d <= reach) { reach = d; item = g; }
+            }
+            if (item != null) GrabObjectClientRpc(true, item.NetworkObjectId);
         }
 
+        /// <summary>The grabbed item goes into the first free slot.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GrabObjectClientRpc(bool grabValidated, ulong grabbedObjectId) => objectsGrabbed++;
+        public void GrabObjectClientRpc(bool grabValidated, ulong grabbedObjectId)
+        {
+            int slot = System.Array.IndexOf(ItemSlots, null);
+            if (!grabValidated || slot < 0 || !NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(grabbedObjectId, out NetworkObject no)) return;
+            GrabbableObject item = no.GetComponent<GrabbableObject>();
+            item.isHeld = true;
+            item.playerHeldBy = this;
+            ItemSlots[slot] = item;
+            objectsGrabbed++;
+        }
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
         {
@@ -131,6 +149,8 @@ public class EnemyAI : NetworkBehaviour
     public float sightRange = 30f;
     /// <summary>Where the last noise it heard came from, if any.</summary>
     public Vector3? heardNoiseAt;
+    /// <summary>The players its AI's last sight checks (any player, closest player) and touch check found.</summary>
+    public PlayerControllerB seenPlayer, seenClosestPlayer, touchedPlayer;
 
     public virtual void Start()
     {

@@ -92,6 +92,10 @@ public class SteamValveHazard : NetworkBehaviour
 public class Turret : NetworkBehaviour
 {
     public float range = 30f;
+    public PlayerControllerB targetPlayer;
+
+    /// <summary>Looks for a player every frame.</summary>
+    private void Update() => targetPlayer = CheckForPlayersInLineOfSight();
 
     /// <summary>The first living player within range, if any.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
