@@ -92,6 +92,8 @@ public class StartOfRound : NetworkBehaviour
     public int livingPlayers;
     public bool allPlayersDead;
     public int randomMapSeed = 1;
+    /// <summary>Times the crew was fired, so a host can tell the call ran.</summary>
+    public int timesFired;
 
     private void Awake() => Instance = this;
 
@@ -191,6 +193,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FirePlayersAfterDeadlineClientRpc(int[] endGameStats = null, bool abridgedVersion = false)
     {
+        timesFired++;
         HUDManager.Instance?.DisplayTip("FIRED", "The crew missed the deadline and is fired.", true);
         TimeOfDay.Instance?.ResetQuota();
     }
@@ -339,7 +342,8 @@ public class TimeOfDay : NetworkBehaviour
     public int quotaFulfilled;
     public int timesFulfilledQuota;
     public float timeUntilDeadline = 1800f * 4;
-    public int daysUntilDeadline = 3;
+    /// <summary>Days left before the deadline, worked out of timeUntilDeadline, which holds one day more.</summary>
+    public int daysUntilDeadline => Mathf.Max(0, (int)(timeUntilDeadline / totalTime) - 1);
     public float meteorShowerAtTime = -1f;
     public bool meteorShowerActive;
     public bool meteorShowerOccurred;
@@ -377,7 +381,6 @@ public class TimeOfDay : NetworkBehaviour
         meteorShowerActive = false;
         meteorShowerOccurred = false;
         meteorShowerAtTime = -1f;
-        daysUntilDeadline = Mathf.Max(0, daysUntilDeadline - 1);
         timeUntilDeadline = Mathf.Max(0f, timeUntilDeadline - totalTime);
     }
 
@@ -402,7 +405,6 @@ public class TimeOfDay : NetworkBehaviour
 
     private void ResetDeadline()
     {
-        daysUntilDeadline = 3;
         timeUntilDeadline = totalTime * 4;
         UpdateProfitQuotaCurrentTime();
     }
