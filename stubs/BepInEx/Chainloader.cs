@@ -1,9 +1,8 @@
 // Stand-in for the mod loader's plug-in loading (BepInEx.Bootstrap.Chainloader). The example host
-// calls LoadPlugin (a type) or LoadPlugins (an assembly): each plug-in gets a GameObject named
+// calls LoadPlugin with the plug-in's type: each plug-in gets a GameObject named
 // after it and is added to it as a component, which makes the engine stand-in send Awake at once.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
@@ -45,16 +44,6 @@ namespace BepInEx.Bootstrap
                 PluginInfos.Remove(metadata.GUID);
                 throw;
             }
-        }
-
-        /// <summary>Loads every concrete BaseUnityPlugin type with [BepInPlugin] in the assembly.</summary>
-        public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
-        {
-            if (assembly == null) throw new ArgumentNullException(nameof(assembly));
-            return assembly.GetTypes()
-                .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
-                .Select(LoadPlugin)
-                .ToList();
         }
     }
 }

@@ -8,8 +8,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
     }
 
     public static class NavMesh
@@ -23,7 +21,7 @@ namespace UnityEngine.AI
             hit = default;
             if (Surfaces.Count == 0)
             {
-                hit = new NavMeshHit { position = sourcePosition, hit = true };
+                hit = new NavMeshHit { position = sourcePosition };
                 return true;
             }
             float best = maxDistance;
@@ -32,7 +30,7 @@ namespace UnityEngine.AI
             {
                 var p = new Vector3(Mathf.Clamp(sourcePosition.x, b.min.x, b.max.x), b.max.y, Mathf.Clamp(sourcePosition.z, b.min.z, b.max.z));
                 float d = Vector3.Distance(p, sourcePosition);
-                if (d <= best) { best = d; found = true; hit = new NavMeshHit { position = p, distance = d, hit = true }; }
+                if (d <= best) { best = d; found = true; hit = new NavMeshHit { position = p }; }
             }
             return found;
         }
@@ -40,14 +38,10 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
+        private const float Speed = 3.5f;
         private Vector3 _destination;
-        public float speed { get; set; } = 3.5f;
-        public float stoppingDistance { get; set; }
-        public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
-        public Vector3 velocity { get; private set; }
         public Vector3 destination { get => _destination; set => SetDestination(value); }
 
         public bool SetDestination(Vector3 target)
@@ -57,17 +51,14 @@ namespace UnityEngine.AI
             hasPath = true;
             return true;
         }
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
-        public bool Warp(Vector3 position) { transform.position = position; hasPath = false; return true; }
+        public void ResetPath() => hasPath = false;
 
         private void Update()
         {
-            if (!hasPath || isStopped) { velocity = Vector3.zero; return; }
-            Vector3 pos = transform.position;
-            Vector3 next = Vector3.MoveTowards(pos, _destination, speed * Time.deltaTime);
-            velocity = Time.deltaTime > 0f ? (next - pos) / Time.deltaTime : Vector3.zero;
+            if (!hasPath) return;
+            Vector3 next = Vector3.MoveTowards(transform.position, _destination, Speed * Time.deltaTime);
             transform.position = next;
-            if (Vector3.Distance(next, _destination) <= Mathf.Max(stoppingDistance, 0.01f)) hasPath = false;
+            if (Vector3.Distance(next, _destination) <= 0.01f) hasPath = false;
         }
     }
 }

@@ -36,7 +36,6 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static T Instantiate<T>(T original) where T : Object => (T)EngineLoop.Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineLoop.Clone(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)EngineLoop.Clone(original, null);
@@ -54,7 +53,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (!(obj is null)) EngineLoop.ScheduleDestroy(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (!(obj is null)) EngineLoop.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -77,19 +75,10 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; } }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string t) => _gameObject.tag == t;
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => _gameObject.GetComponentInChildren(type);
-        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>();
     }
 
     public class Behaviour : Component
@@ -118,34 +107,10 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; Until = -1f; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public class CustomYieldInstruction : IEnumerator
-    {
-        public virtual bool keepWaiting => false;
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _p;
-        public WaitUntil(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => !_p();
-    }
 
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
-        public void Invoke(string methodName, float time) =>
-            StartCoroutine(InvokeLater(methodName, time));
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            EngineLoop.Send(this, methodName);
-        }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class GameObject : Object
@@ -160,10 +125,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
-        public UnityEngine.SceneManagement.Scene scene => default;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -181,18 +143,12 @@ namespace UnityEngine
             return go;
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         public void SetActive(bool value)
         {
             if (_activeSelf == value) return;
             _activeSelf = value;
             EngineLoop.ActiveChanged(this);
         }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -206,13 +162,10 @@ namespace UnityEngine
 
         private IEnumerable<Component> Live => components.Where(c => !c.destroyed);
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
         public Component GetComponentInChildren(Type type) => GetComponentsInChildren<Component>(false).FirstOrDefault(type.IsInstanceOfType);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var result = new List<T>();
@@ -233,11 +186,8 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public static GameObject Find(string name) =>
-            EngineLoop.Objects.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) =>
             EngineLoop.Objects.Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -251,7 +201,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform _parent;
@@ -261,11 +211,7 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position;
@@ -280,12 +226,6 @@ namespace UnityEngine
             }
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t._parent) if (t == p) return true;
-            return false;
-        }
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
@@ -302,11 +242,8 @@ namespace UnityEngine
             get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -315,15 +252,6 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-8f) rotation = Quaternion.LookRotation(d);
-        }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Translate(Vector3 d) => position += d;
-        public void Rotate(Vector3 euler) => rotation = rotation * Quaternion.Euler(euler);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
@@ -344,8 +272,6 @@ namespace UnityEngine
 
         /// <summary>Called after each frame's Update and LateUpdate; the example pumps the network here.</summary>
         public static event Action AfterUpdate;
-
-        public static IEnumerable<GameObject> AllGameObjects => Objects.ToArray();
 
         internal static void Register(GameObject go) => Objects.Add(go);
 
@@ -511,7 +437,6 @@ namespace UnityEngine
             {
                 case WaitForSeconds w: return Time.time < w.Until;
                 case Coroutine inner: return !inner.Done;
-                case CustomYieldInstruction c: return c.keepWaiting;
                 default: return false;
             }
         }
@@ -533,7 +458,7 @@ namespace UnityEngine
                 }
                 object y = top.Current;
                 if (y is WaitForSeconds w) { w.Until = Time.time + w.Seconds; co.Waiting = w; return; }
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.Stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { co.Stack.Push(nested); continue; }
                 co.Waiting = y;
                 return;
             }
@@ -585,24 +510,5 @@ namespace UnityEngine
                     if (c is Behaviour b && !b.destroyed && b.enabled) yield return b;
             }
         }
-
-        /// <summary>Destroys every object and forgets all state, as a new process would.</summary>
-        public static void Clear()
-        {
-            foreach (GameObject go in Objects.ToArray()) DestroyNow(go);
-            Objects.Clear();
-            _started.Clear();
-            _startDone.Clear();
-            _awoken.Clear();
-            _coroutines.Clear();
-            _pendingDestroy.Clear();
-            AfterUpdate = null;
-            Time.Reset();
-        }
     }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene { public string name => "SampleScene"; }
 }

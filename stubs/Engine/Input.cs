@@ -55,7 +55,6 @@ namespace UnityEngine.InputSystem
         public Key keyCode { get; internal set; }
         public bool isPressed => held || Time.frameCount <= pressedFrame;
         public bool wasPressedThisFrame => Time.frameCount == pressedFrame;
-        public bool wasReleasedThisFrame => Time.frameCount == releasedFrame;
     }
 
     public class Keyboard
@@ -87,7 +86,6 @@ namespace UnityEngine.InputSystem
         public KeyControl spaceKey => this[Key.Space];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
         public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl escapeKey => this[Key.Escape];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
@@ -98,7 +96,7 @@ namespace UnityEngine.InputSystem
     {
         internal Vector2 value;
         internal int frame = -1;
-        public Vector2 ReadValue() => Time.frameCount == frame ? value : Vector2.zero;
+        public Vector2 ReadValue() => Time.frameCount == frame ? value : default;
     }
 
     public class Mouse

@@ -19,22 +19,11 @@ namespace UnityEngine
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
-    }
-
-    public class Texture : Object { }
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { }
-        public void SetPixel(int x, int y, Color c) { }
-        public void Apply() { }
-        public static Texture2D whiteTexture { get; } = new Texture2D(1, 1);
     }
 
     public class Material : Object
     {
         private readonly Dictionary<string, object> _props = new Dictionary<string, object>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
@@ -42,44 +31,31 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void SetColor(string property, Color value) => _props[property] = value;
         public Color GetColor(string property) => _props.TryGetValue(property, out object v) && v is Color c ? c : Color.white;
-        public void SetFloat(string property, float value) => _props[property] = value;
-        public float GetFloat(string property) => _props.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void SetInt(string property, int value) => _props[property] = (float)value;
-        public bool HasProperty(string property) => true;
-        public void SetOverrideTag(string tag, string value) => _props["tag:" + tag] = value;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Mesh : Object
     {
         public int subMeshCount { get; set; } = 1;
-        public Bounds bounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         /// <summary>World box: the local box scaled and moved with the transform (rotation left out).</summary>
         public Bounds bounds => new Bounds(transform.TransformPoint(localBounds.center), Vector3.Scale(localBounds.size, transform.lossyScale));
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? new Material[0]).Clone(); }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -97,8 +73,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
         public void SetBool(string name, bool value) => _bools[name] = value;
-        public bool GetBool(string name) => _bools.TryGetValue(name, out bool v) && v;
-        public void SetTrigger(string name) { }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -112,21 +86,13 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
     }
 
-    public class AudioClip : Object
-    {
-        public float length { get; set; } = 1f;
-    }
+    public class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
         /// <summary>Every clip the stand-in was asked to play, in order, so a host can show it.</summary>
         public static readonly List<string> Played = new List<string>();
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public bool mute { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = clip != null; if (clip != null) Played.Add(clip.name); }
-        public void Stop() => isPlaying = false;
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale) { if (c != null) Played.Add(c.name); }
         public static void PlayClipAtPoint(AudioClip c, Vector3 position) { if (c != null) Played.Add(c.name); }
@@ -177,11 +143,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 66f;
-        public float nearClipPlane { get; set; } = 0.05f;
         public float farClipPlane { get; set; } = 400f;
-        public int cullingMask { get; set; } = -1;
-        public bool useOcclusionCulling { get; set; } = true;
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault();
 
         /// <summary>A plain perspective: x and y in pixels from the bottom left, z the depth along the view.</summary>
         public Vector3 WorldToScreenPoint(Vector3 p)
@@ -202,16 +164,8 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * radius * 2f * transform.lossyScale.x);
+        public override Bounds bounds => new Bounds(transform.position, Vector3.Scale(size, transform.lossyScale));
     }
 
     public class CharacterController : Collider
@@ -231,9 +185,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -241,7 +193,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
         {
@@ -257,17 +208,11 @@ namespace UnityEngine
                 {
                     best = d;
                     found = true;
-                    hitInfo = new RaycastHit { point = ray.GetPoint(d), distance = d, collider = c };
+                    hitInfo = new RaycastHit { point = ray.GetPoint(d), collider = c };
                 }
             }
             return found;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers) =>
-            Raycast(start, end - start, out _, Vector3.Distance(start, end), layerMask, QueryTriggerInteraction.Ignore);
     }
 
     public static class Resources

@@ -60,7 +60,6 @@ public class SelectableLevel : ScriptableObject
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public int maxEnemyPowerCount;
     public int maxOutsideEnemyPowerCount;
-    public int maxDaytimeEnemyPowerCount;
     public int minScrap = 8;
     public int maxScrap = 12;
     public SpawnableMapObject[] spawnableMapObjects = new SpawnableMapObject[0];
@@ -203,7 +202,6 @@ public class RoundManager : NetworkBehaviour
     public SelectableLevel currentLevel;
     public EnemyVent[] allEnemyVents = new EnemyVent[0];
     public GameObject[] outsideAINodes = new GameObject[0];
-    public GameObject[] insideAINodes = new GameObject[0];
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public List<EnemyAINestSpawnObject> enemyNestSpawnObjects = new List<EnemyAINestSpawnObject>();
     public bool powerOn = true;

@@ -25,9 +25,6 @@ namespace Unity.Netcode
             _maxSize = Math.Max(size, maxSize);
         }
 
-        /// <summary>Bytes written so far.</summary>
-        public int Length => _length;
-
         public byte[] ToArray()
         {
             var copy = new byte[_length];
@@ -85,9 +82,6 @@ namespace Unity.Netcode
 
         /// <summary>Reads over its own copy of the bytes.</summary>
         internal FastBufferReader(byte[] data) { _data = (byte[])data.Clone(); }
-
-        public int Length => _data.Length;
-        public int Position => _position;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {

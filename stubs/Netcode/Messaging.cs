@@ -26,8 +26,6 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) =>
             _handlers[name ?? throw new ArgumentNullException(nameof(name))] = callback;
 
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
-
         /// <summary>
         /// A client may only send to the server (ServerClientId); the host may send to any
         /// connected client, or to its own id 0, which queues the message for its own next Pump.

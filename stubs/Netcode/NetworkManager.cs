@@ -38,23 +38,16 @@ namespace Unity.Netcode
 
         public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         /// <summary>New for each session; null while not started.</summary>
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         /// <summary>New for each session; null while not started.</summary>
         public NetworkSpawnManager SpawnManager { get; private set; }
-        /// <summary>On the host: 0 and every joined client. Empty on a client.</summary>
-        public IReadOnlyList<ulong> ConnectedClientsIds => _connectedIds;
 
         /// <summary>Host: for itself (during StartHost) and for each joining client. Client: for
         /// itself, once the host's snapshot of spawned objects has been applied.</summary>
         public event Action<ulong> OnClientConnectedCallback;
-        /// <summary>Host: for each client that left. Client: for itself when the host is gone
-        /// (the manager then shuts down).</summary>
-        public event Action<ulong> OnClientDisconnectCallback;
 
-        private readonly List<ulong> _connectedIds = new List<ulong>();
         private readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
         private readonly HashSet<GameObject> _prefabRoots = new HashSet<GameObject>();
         private ConcurrentQueue<Incoming> _inbox = new ConcurrentQueue<Incoming>();
@@ -92,7 +85,6 @@ namespace Unity.Netcode
             catch (SocketException e) { Debug.LogError($"[Netcode] StartHost: cannot listen on 127.0.0.1:{port}: {e.Message}"); return false; }
             lock (_sockets) _listener = listener;
             BeginSession(true, ServerClientId);
-            _connectedIds.Add(ServerClientId);
             ConcurrentQueue<Incoming> inbox = _inbox;
             new Thread(() => AcceptLoop(listener, inbox)) { IsBackground = true, Name = "netcode-accept" }.Start();
             OnClientConnectedCallback?.Invoke(ServerClientId);
@@ -153,9 +145,8 @@ namespace Unity.Netcode
             }
             SpawnManager = null;
             CustomMessagingManager = null;
-            IsServer = IsHost = IsClient = false;
+            IsServer = IsHost = false;
             LocalClientId = 0;
-            _connectedIds.Clear();
             _lastTransforms.Clear();
         }
 
@@ -163,7 +154,6 @@ namespace Unity.Netcode
         {
             if (Singleton == null) _singleton = this;
             IsServer = IsHost = server;
-            IsClient = true;
             LocalClientId = localClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager();
@@ -229,11 +219,7 @@ namespace Unity.Netcode
                     break;
                 case Incoming.Kind.Disconnected:
                     if (IsServer) ClientLeft(item.Conn);
-                    else if (ReferenceEquals(item.Conn, _server))
-                    {
-                        OnClientDisconnectCallback?.Invoke(LocalClientId);
-                        Shutdown();
-                    }
+                    else if (ReferenceEquals(item.Conn, _server)) Shutdown();
                     break;
                 default:
                     if (item.Name.StartsWith(Prefix, StringComparison.Ordinal)) HandleInternal(item.Sender, item.Name, new FastBufferReader(item.Data));
@@ -245,7 +231,6 @@ namespace Unity.Netcode
         private void ClientJoined(Connection conn)
         {
             _clients[conn.Id] = conn;
-            _connectedIds.Add(conn.Id);
             // Snapshot: the objects spawned from prefabs, the owners and places of scene objects.
             var sceneObjects = new List<NetworkObject>();
             foreach (NetworkObject no in SpawnManager.SpawnedObjects.Values.Where(o => o != null).OrderBy(o => o.NetworkObjectId))
@@ -264,10 +249,8 @@ namespace Unity.Netcode
         {
             lock (_sockets) _sockets.Remove(conn);
             if (!_clients.Remove(conn.Id)) return;
-            _connectedIds.Remove(conn.Id);
             foreach (NetworkObject no in SpawnManager.SpawnedObjects.Values.ToList())
                 if (no != null && no.OwnerClientId == conn.Id) ChangeOwnership(no, ServerClientId);
-            OnClientDisconnectCallback?.Invoke(conn.Id);
         }
 
         private void HandleInternal(ulong sender, string name, FastBufferReader r)

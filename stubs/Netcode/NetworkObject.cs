@@ -64,14 +64,10 @@ namespace Unity.Netcode
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject?.NetworkObjectId ?? 0;
         public ulong OwnerClientId => NetworkObject?.OwnerClientId ?? 0;
         public bool IsOwner => NetworkObject?.IsOwner ?? false;
-        public bool IsSpawned => NetworkObject?.IsSpawned ?? false;
         public bool IsServer => NetworkManager.Singleton?.IsServer ?? false;
-        public bool IsHost => NetworkManager.Singleton?.IsHost ?? false;
-        public bool IsClient => NetworkManager.Singleton?.IsClient ?? false;
     }
 }

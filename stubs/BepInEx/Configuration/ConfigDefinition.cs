@@ -40,13 +40,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 }

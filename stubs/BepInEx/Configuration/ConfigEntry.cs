@@ -51,14 +51,7 @@ namespace BepInEx.Configuration
         protected object ClampValue(object value) =>
             Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
-        /// <summary>Raised (sender: the entry) after the value really changed.</summary>
-        public event EventHandler SettingChanged;
-
-        protected void OnSettingChanged()
-        {
-            SettingChanged?.Invoke(this, EventArgs.Empty);
-            ConfigFile.OnSettingChanged(this);
-        }
+        protected void OnSettingChanged() => ConfigFile.OnSettingChanged(this);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -91,7 +84,5 @@ namespace BepInEx.Configuration
 
         /// <summary>Sets the starting value without raising events (used while binding).</summary>
         internal void Initialize(T value) => _value = (T)ClampValue(value);
-
-        public override string ToString() => Definition + " = " + GetSerializedValue();
     }
 }

@@ -39,15 +39,10 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count { get { lock (_lock) return _entries.Count; } }
-
         /// <summary>Definitions of the bound settings, in bind order (a copy).</summary>
         public ICollection<ConfigDefinition> Keys { get { lock (_lock) return _bindOrder.Select(e => e.Definition).ToList(); } }
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_lock) return _entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
-        public bool ContainsKey(ConfigDefinition key) { lock (_lock) return _entries.ContainsKey(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
