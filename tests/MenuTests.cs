@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -31,12 +32,26 @@ press F
 click Make Host director
 click Start match
 click Make Client director
+frames 1
+screen
 click Abort match
 land
-click Make Client director");
+click Make Client director
+frames 1
+screen
+leave
+click Make Client director
+frames 1
+screen");
 
+            string[] screens = output.Split("--- screen ---").Skip(1).ToArray();
+            // Every click reached its button.
+            Assert.DoesNotContain("[example] nothing to click", output);
             Assert.Contains("[Match] Match aborted by host.", output);
-            Assert.DoesNotContain("Set to: Client", output);
+            // During the match and on the moon the host keeps its director; back in orbit the same click changes it.
+            Assert.Contains("Label: Host  [DIRECTOR]", screens[0]);
+            Assert.Contains("Label: Host  [DIRECTOR]", screens[1]);
+            Assert.Contains("Label: Client  [DIRECTOR]", screens[2]);
         }
 
         [Fact]
@@ -158,8 +173,10 @@ click Make Client director
 click Start match
 click Shop
 click Buy Quick feet
+click Buy Appraiser
 frames 1
 game
+screen
 deadline
 frames 1
 game
@@ -167,6 +184,11 @@ screen");
 
             Assert.Contains("[Shop] Survivor bought Quick feet (x1).", output);
             Assert.Contains("player 0 Host pos (-1.00, 0.00, 1.00) health 100 speed 5.75", output);
+            // The second purchase reached its button but finds no point left: nothing is counted.
+            Assert.DoesNotContain("[example] nothing to click", output);
+            string quota1 = output.Split("--- screen ---")[1];
+            Assert.Contains("SURVIVOR SHOP  ·  0 point(s)", quota1);
+            Assert.Contains("Label: Appraiser x0 ", quota1);
             // The missed deadline ends quota 1: upgrades reset, quota 2 grants 2 points.
             Assert.Contains("player 0 Host pos (-1.00, 0.00, 1.00) health 100 speed 4.60", output);
             Assert.Contains("SURVIVOR SHOP  ·  2 point(s)", output);

@@ -177,7 +177,7 @@ game"));
         {
             // The second client (id 2) also plays the "Client" slot, so it believes it directs
             // while the director is client 1.
-            string config = ExampleRun.Config("[Match]\nGracePeriodSeconds = 0\n[Shop]\nItemCost = 0\n[Economy]\nCreditMultiplier = 10\n");
+            string config = ExampleRun.Config("[Match]\nGracePeriodSeconds = 0\n[Shop]\nItemCost = 0\n[Economy]\nCreditMultiplier = 10\n[Tricks]\nCutLightsCost = 0\n");
             string[] outputs = Late(config, @"
 sleep 1500
 press F
@@ -199,27 +199,35 @@ press F
 click Shop
 click Buy Funding
 sleep 2500
+screen
 click Director
 sleep 6000
-click Ambient sound
+click Cut the lights
 click Buy
 press F
 tp 0 -200 0
 look 10 -200 10
 press G
 press J
-sleep 1500"));
+sleep 1500
+screen"));
             string host = outputs[0], impostor = outputs[2];
+            string[] screens = impostor.Split("--- screen ---").Skip(1).ToArray();
 
             // The real director's purchases and the free noon monster go through.
             Assert.Contains("[Shop] Director bought High noon (x1).", host);
             Assert.Single(Regex.Matches(host, @"Scheduled inside spawn"));
-            // The impostor's order was sent, yet no purchase, trick, spawn, order or slow happens.
+            // Every click of the impostor reached its button and its order was sent, yet the host
+            // changes nothing for it: the host's counts reach it (Molasses) but Funding stays at 0,
+            Assert.DoesNotContain("[example] nothing to click", impostor);
             Assert.Contains(" m  ·  10 cr", impostor);
-            Assert.DoesNotContain("bought Funding", host);
-            Assert.DoesNotContain("[Director Trick]", host);
-            Assert.DoesNotContain("[Director] Order:", host);
-            Assert.DoesNotContain("slowed", host);
+            Assert.Contains("Label: Molasses x1 ", screens[0]);
+            Assert.Contains("Label: Funding x0 ", screens[0]);
+            // the free blackout leaves the power on,
+            Assert.Matches(@"quota .*, power on", host);
+            // no order runs and the slow stays unused, so the survivor keeps its speed.
+            Assert.Contains("Orders 0 active", screens[1]);
+            Assert.Contains("Slows left 1", screens[1]);
             Assert.Matches(@"player 0 Host pos \([^)]*\) health 100 speed 4\.60 ", host);
         }
 
@@ -267,23 +275,6 @@ screen");
             Assert.Contains("CommandCost: 15", client);
             // Controls are a local section: the host's rebinding stays on the host.
             Assert.Contains("MenuKey: F", client);
-        }
-
-        [Fact]
-        public void ShopRefusesAPurchaseWithoutPoints()
-        {
-            string output = ExampleRun.Host(@"
-press F
-click Make Client director
-click Start match
-click Shop
-click Buy Appraiser
-click Buy Quick feet
-screen");
-
-            Assert.Contains("[Shop] Survivor bought Appraiser (x1).", output);
-            Assert.DoesNotContain("bought Quick feet", output);
-            Assert.Contains("SURVIVOR SHOP  ·  0 point(s)", output);
         }
     }
 }
