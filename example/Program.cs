@@ -63,11 +63,14 @@ namespace LethalDirector.Example
                 return;
             }
             network.SpawnSceneObjects();
+            int routedLevel = _world.Round.currentLevelID;
             // Each player owns its own player object, so its moves reach the other peers.
             network.OnClientConnectedCallback += id =>
             {
                 if (_isHost && id > 0 && id < (ulong)_world.Players.Length)
                     _world.Players[id].NetworkObject.ChangeOwnership(id);
+                // A joining client loads the moon the server is on.
+                routedLevel = -1;
             };
             // Game events raised on the host reach the clients, as the game's own RPCs would.
             network.CustomMessagingManager.RegisterNamedMessageHandler(GameEventMessage, (sender, reader) =>
@@ -77,7 +80,6 @@ namespace LethalDirector.Example
             });
 
             // The game tells the clients when the server routes the ship, as ChangeLevelClientRpc would.
-            int routedLevel = _world.Round.currentLevelID;
             EngineLoop.AfterUpdate += () =>
             {
                 if (!_isHost || _world.Round.currentLevelID == routedLevel) return;

@@ -176,6 +176,7 @@ click Settings
 click CommandCost +
 click Match
 click Start match
+frames 300
 click Shop
 click Buy Bad omen
 sleep 8000", (3500, @"
@@ -190,7 +191,8 @@ game"));
             string client = outputs[1];
 
             Assert.Contains("[Director] Set to: Host (ClientId=0)", client);
-            Assert.Contains("Quota 1 of 3  ·  Score 0 - 0  ·  Sold 0 / 1000  ·  3 day(s) left", client);
+            string moon = Regex.Match(outputs[0], @"\[Match\] Quota 1: routing to (\d+ \w+)\.").Groups[1].Value;
+            Assert.Contains("Quota 1 of 3  ·  Score 0 - 0  ·  Sold 0 / 1000  ·  3 day(s) left  ·  Moon " + moon + "\n", client);
             Assert.Contains("SURVIVOR SHOP  ·  1 point(s)", client);
             Assert.Contains("CommandCost: 15", client);
             Assert.Contains(ForcedWeather, client);
