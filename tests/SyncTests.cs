@@ -169,7 +169,8 @@ game");
         [Fact]
         public void ClientJoiningMidMatchGetsTheHostsState()
         {
-            string[] outputs = Late(null, @"
+            // The ship starts on Experimentation, so the match always routes it elsewhere.
+            string[] outputs = Late(ExampleRun.Config("[Match]\nQuota1Moons = Vow\n"), @"
 press F
 click Make Host director
 click Settings
