@@ -496,7 +496,8 @@ namespace LethalDirector
             }
             // server-side validation (a modded client could send anything)
             bool buyerIsDirector = buyerClientId == DirectorManager.DirectorClientId;
-            if (side == UpgradeSide.Director && !buyerIsDirector)
+            // Any side other than Survivor is bought as the director's, so only the director may ask for it.
+            if (side != UpgradeSide.Survivor && !buyerIsDirector)
             {
                 return;
             }
