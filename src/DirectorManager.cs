@@ -418,7 +418,7 @@ namespace LethalDirector
                     rot = comp.transform.rotation;
 
                     // Remove it from the round's nest list before destroying it.
-                    var list = (Object)RoundManager.Instance != null
+                    var list = RoundManager.Instance != null
                         ? Traverse.Create(RoundManager.Instance).Field("enemyNestSpawnObjects").GetValue() as System.Collections.IList
                         : null;
                     if (list != null && list.Contains(comp)) list.Remove(comp);
@@ -500,7 +500,7 @@ namespace LethalDirector
 
             // Falls back to objects tagged "OutsideAINode" when the round's node array is missing
             // or empty.
-            var outsideNodes = (Object)RoundManager.Instance != null ? RoundManager.Instance.outsideAINodes : null;
+            var outsideNodes = RoundManager.Instance != null ? RoundManager.Instance.outsideAINodes : null;
             if (outsideNodes == null || outsideNodes.Length == 0)
                 outsideNodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
             if (outsideNodes == null || outsideNodes.Length == 0)
@@ -530,7 +530,7 @@ namespace LethalDirector
             }
 
             var rm = RoundManager.Instance;
-            var list = (Object)rm != null ? Traverse.Create(rm).Field("enemyNestSpawnObjects").GetValue() as System.Collections.IList : null;
+            var list = rm != null ? Traverse.Create(rm).Field("enemyNestSpawnObjects").GetValue() as System.Collections.IList : null;
 
             int spawned = 0;
             foreach (var pos in candidates)
@@ -632,7 +632,7 @@ namespace LethalDirector
             }
 
             // The expected share of a native enemy: at this share it costs its base price.
-            float fullPriceRarity = 100f / Mathf.Max(1, nativeCount);
+            float fullPriceSharePct = 100f / Mathf.Max(1, nativeCount);
             float minMul = ConfigManager.EffectiveMinPriceMultiplier;
             float maxMul = ConfigManager.EffectiveMaxPriceMultiplier;
             // Floored at 1 so ordinary off-moon types never cost less than base; the Old Bird has
@@ -662,13 +662,13 @@ namespace LethalDirector
                 {
                     // Share of this type in percent of the summed native rarity; off-moon entries
                     // keep pct 0.
-                    pct = (float)rarity / totalRarity * 100f;
+                    pct = rarity / totalRarity * 100f;
 
                     // Price multiplier ~ 1/sqrt(share%): an enemy at the expected share for
                     // this moon (100 / nativeCount) costs its base price; rarer ones cost
                     // up to maxMul, common ones are discounted down to minMul.
                     float multiplier = Mathf.Clamp(
-                        Mathf.Sqrt(fullPriceRarity / Mathf.Max(0.01f, pct)),
+                        Mathf.Sqrt(fullPriceSharePct / Mathf.Max(0.01f, pct)),
                         minMul,
                         maxMul);
                     finalPrice = Mathf.Max(1, Mathf.RoundToInt(basePrice * multiplier * UpgradeManager.MonsterCostMultiplier));
@@ -848,8 +848,8 @@ namespace LethalDirector
 
             int bestIndex = -1;
             float bestDistSqr = float.MaxValue;
-            int firstFree = -1;
-            float firstFreeDistSqr = float.MaxValue;
+            int nearestFree = -1;
+            float nearestFreeDistSqr = float.MaxValue;
             for (int i = 0; i < vents.Length; i++)
             {
                 EnemyVent v = vents[i];
@@ -860,14 +860,14 @@ namespace LethalDirector
                     bestDistSqr = distSqr;
                     bestIndex = i;
                 }
-                if (distSqr < firstFreeDistSqr)
+                if (distSqr < nearestFreeDistSqr)
                 {
-                    firstFreeDistSqr = distSqr;
-                    firstFree = i;
+                    nearestFreeDistSqr = distSqr;
+                    nearestFree = i;
                 }
             }
             // When every free vent is open, take the closest free one.
-            return bestIndex >= 0 ? bestIndex : firstFree;
+            return bestIndex >= 0 ? bestIndex : nearestFree;
         }
 
         /// <summary>
@@ -903,12 +903,12 @@ namespace LethalDirector
             EnemyVent[] vents = GetAllVents();
             if (vents == null) return -1;
             int bestIndex = -1;
-            float bestDist = maxDistance * maxDistance;
+            float bestDistSqr = maxDistance * maxDistance;
             for (int i = 0; i < vents.Length; i++)
             {
                 if (vents[i] == null) continue;
-                float dist = (vents[i].transform.position - position).sqrMagnitude;
-                if (dist <= bestDist) { bestDist = dist; bestIndex = i; }
+                float distSqr = (vents[i].transform.position - position).sqrMagnitude;
+                if (distSqr <= bestDistSqr) { bestDistSqr = distSqr; bestIndex = i; }
             }
             return bestIndex;
         }
@@ -1137,8 +1137,7 @@ namespace LethalDirector
                 if (NavMesh.SamplePosition(spawnPos, out NavMeshHit navHit, 5f, NavMesh.AllAreas))
                     spawnPos = navHit.position;
 
-                GameObject prefab = entry.EnemyType.enemyPrefab;
-                GameObject instance = Object.Instantiate(prefab, spawnPos, spawnRot);
+                GameObject instance = Object.Instantiate(entry.EnemyType.enemyPrefab, spawnPos, spawnRot);
 
                 NetworkObject netObj = instance.GetComponentInChildren<NetworkObject>();
                 if (netObj != null) netObj.Spawn(true);
@@ -1410,8 +1409,7 @@ namespace LethalDirector
                 return false;
             }
 
-            var meteorTime = tTime.Field("meteorShowerAtTime").GetValue();
-            if (meteorTime is float)
+            if (tTime.Field("meteorShowerAtTime").GetValue() is float)
             {
                 NetworkSync.BroadcastTrickEffect(TrickMeteorShower, "");
                 Plugin.Log.LogInfo("[Director Trick] Meteor shower triggered.");
@@ -1451,8 +1449,7 @@ namespace LethalDirector
                     {
                         // Same deterministic order as the host's ServerExecuteSteamValves.
                         SteamValveHazard[] valves = GetSortedSteamValves();
-                        string[] ids = param.Split(',');
-                        foreach (string idStr in ids)
+                        foreach (string idStr in param.Split(','))
                         {
                             // Indices that do not parse or fall outside the local valve array are
                             // skipped without error.
@@ -1532,18 +1529,18 @@ namespace LethalDirector
         public static void ApplyRoomCullingForDirector()
         {
             if (!IsLocalPlayerDirector) return;
-            bool enableV = !ConfigManager.DisableRoomCulling.Value;
+            bool cullingEnabled = !ConfigManager.DisableRoomCulling.Value;
 
             foreach (var mb in Object.FindObjectsOfType<MonoBehaviour>(true))
             {
                 if (mb == null) continue;
                 if (mb.GetType().Name == "AdjacentRoomCulling")
                 {
-                    mb.enabled = enableV;
+                    mb.enabled = cullingEnabled;
                 }
             }
 
-            if (!enableV)
+            if (!cullingEnabled)
             {
                 foreach (var mb in Object.FindObjectsOfType<MonoBehaviour>(true))
                 {
@@ -1611,19 +1608,18 @@ namespace LethalDirector
             var directorPlayer = GetDirectorPlayer();
             if (directorPlayer == null) return;
 
-            if (!_hiddenRenderers.TryGetValue(directorPlayer.actualClientId, out var localList))
+            if (!_hiddenRenderers.TryGetValue(directorPlayer.actualClientId, out var hiddenList))
             {
-                localList = new List<Renderer>();
-                _hiddenRenderers[directorPlayer.actualClientId] = localList;
+                hiddenList = new List<Renderer>();
+                _hiddenRenderers[directorPlayer.actualClientId] = hiddenList;
             }
 
-            var renderers = directorPlayer.GetComponentsInChildren<Renderer>(true);
-            foreach (var renderer in renderers)
+            foreach (var renderer in directorPlayer.GetComponentsInChildren<Renderer>(true))
             {
                 if (renderer != null && renderer.enabled)
                 {
                     renderer.enabled = false;
-                    localList.Add(renderer);
+                    hiddenList.Add(renderer);
                 }
             }
 
