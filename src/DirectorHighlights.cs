@@ -10,7 +10,7 @@ namespace LethalDirector
     /// </summary>
     public static class DirectorHighlights
     {
-        private const string OverlayName = "LethalDirector_Highlight";
+        internal const string OverlayName = "LethalDirector_Highlight";
 
         public static readonly Color ColEnemy = new Color(0.2f, 1f, 0.35f, 0.45f);
         public static readonly Color ColSelected = new Color(1f, 0.85f, 0.1f, 0.6f);
@@ -167,7 +167,7 @@ namespace LethalDirector
                 HighlightSet set = pair.Value;
 
                 ulong id = enemy.NetworkObjectId;
-                bool ordered = EnemyCommandManager.TryGet(id, out var cmd);
+                bool ordered = EnemyCommandManager.TryGet(id, out _);
                 bool selected = EnemyCommandManager.HasSelection && EnemyCommandManager.SelectedEnemyId == id;
                 // An order outranks a selection.
                 int state = ordered ? 2 : (selected ? 1 : 0);

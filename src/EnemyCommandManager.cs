@@ -157,7 +157,7 @@ namespace LethalDirector
                 return;
             }
 
-            // Cooldown (scales with scrap level)
+            // Cooldown
             float cooldown = Mathf.Max(0.4f, ConfigManager.EffectiveCommandCooldown - 0.25f);
             if (Time.time - _lastServerCommandTime < cooldown)
                 return;
@@ -345,10 +345,10 @@ namespace LethalDirector
             NetworkManager nm = NetworkManager.Singleton;
             if (nm == null || nm.SpawnManager == null)
                 return null;
-            if (!nm.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject no) || no == null)
+            if (!nm.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject netObj) || netObj == null)
                 return null;
             // The EnemyAI may sit on a child of the network object.
-            return no.GetComponentInChildren<EnemyAI>();
+            return netObj.GetComponentInChildren<EnemyAI>();
         }
 
         /// <summary>Enemy under the crosshair, with a generous on-screen margin (GTA-style target lock).</summary>
@@ -416,7 +416,7 @@ namespace LethalDirector
                         continue;
                     // The highlight object is excluded so its outline does not enlarge the box it
                     // is drawn from.
-                    if (r.gameObject.name == "LethalDirector_Highlight")
+                    if (r.gameObject.name == DirectorHighlights.OverlayName)
                         continue;
                     if (r.gameObject.layer == _mapRadarLayer)
                         continue; // minimap decoy box
@@ -426,16 +426,16 @@ namespace LethalDirector
                 _rendererCache[enemy] = valid;
             }
 
-            bool has = false;
+            bool hasVisibleRenderer = false;
             Bounds bounds = default;
             foreach (Renderer r in valid)
             {
                 if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
                     continue;
-                if (!has)
+                if (!hasVisibleRenderer)
                 {
                     bounds = r.bounds;
-                    has = true;
+                    hasVisibleRenderer = true;
                 }
                 else
                 {
@@ -445,7 +445,7 @@ namespace LethalDirector
 
             // With no visible renderer, this falls back to a 1.5×2×1.5 box centred 1 m above the
             // pivot.
-            if (!has)
+            if (!hasVisibleRenderer)
                 bounds = new Bounds(enemy.transform.position + Vector3.up, new Vector3(1.5f, 2f, 1.5f));
 
             return bounds;
@@ -502,29 +502,29 @@ namespace LethalDirector
         public static bool TryGetGuiRect(Camera cam, EnemyAI enemy, out Rect guiRect)
         {
             guiRect = default;
-            if (!TryGetScreenRect(cam, enemy, out Rect screen, out _, out _))
+            if (!TryGetScreenRect(cam, enemy, out Rect screenRect, out _, out _))
                 return false;
 
             // OnGUI measures y from the top, so the box is flipped using yMax and padded by 6 px
             // on each side.
-            guiRect = new Rect(screen.xMin - 6f, Screen.height - screen.yMax - 6f, screen.width + 12f, screen.height + 12f);
+            guiRect = new Rect(screenRect.xMin - 6f, Screen.height - screenRect.yMax - 6f, screenRect.width + 12f, screenRect.height + 12f);
             return true;
         }
 
         private static EnemyAI FindNearestEnemyTo(Vector3 point, bool pointIsOutside)
         {
             EnemyAI best = null;
-            float bestDist = NearestEnemyMaxDistance * NearestEnemyMaxDistance;
+            float bestDistSqr = NearestEnemyMaxDistance * NearestEnemyMaxDistance;
 
             foreach (EnemyAI enemy in GetAliveEnemies())
             {
                 if (enemy.isOutside != pointIsOutside)
                     continue;
 
-                float dist = (enemy.transform.position - point).sqrMagnitude;
-                if (dist < bestDist)
+                float distSqr = (enemy.transform.position - point).sqrMagnitude;
+                if (distSqr < bestDistSqr)
                 {
-                    bestDist = dist;
+                    bestDistSqr = distSqr;
                     best = enemy;
                 }
             }
