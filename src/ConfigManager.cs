@@ -107,7 +107,7 @@ namespace LethalDirector
             SecShop, SecDirectorShop, SecOrders, SecTricks, SecEnemyPrices
         };
 
-        // Sections whose entries the clients mirror from the host.
+        // True once the host's values have arrived; until then a client reads its own.
         private static bool _hasHostSync;
         /// <summary>
         /// Host values as raw text, keyed by section and key, filled by ApplyHostValues.

@@ -458,7 +458,7 @@ namespace LethalDirector
 
             // Read after the end check, so the points below are granted only when another quota
             // follows.
-            bool wasActive = IsMatchActive;
+            bool matchContinues = IsMatchActive;
 
             UpgradeManager.ResetUpgradesForNewQuotaHost();
             // Reapplies the base target with the counter at zero, even when the match has just
@@ -467,7 +467,7 @@ namespace LethalDirector
             RecapShownAt = Time.time;
             NetworkSync.BroadcastMatchState(true, true, 0);
             // A new quota starts without a "day ended" event, so its points are handed out here.
-            if (wasActive) UpgradeManager.GrantDailyPointsHost(RoundNumber);
+            if (matchContinues) UpgradeManager.GrantDailyPointsHost(RoundNumber);
         }
 
         /// <summary>Sets quota target/days in the local TimeOfDay and refreshes the quota display.</summary>

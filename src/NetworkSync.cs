@@ -899,8 +899,8 @@ namespace LethalDirector
         {
             using (FastBufferWriter writer = new FastBufferWriter(128, Unity.Collections.Allocator.Temp))
             {
-                bool match = MatchManager.IsMatchActive;
-                writer.WriteValueSafe(ref match);
+                bool matchActive = MatchManager.IsMatchActive;
+                writer.WriteValueSafe(ref matchActive);
                 int roundNumber = MatchManager.RoundNumber;
                 int survivorWins = MatchManager.SurvivorWins;
                 int directorWins = MatchManager.DirectorWins;
@@ -957,7 +957,7 @@ namespace LethalDirector
                 return;
             }
 
-            reader.ReadValueSafe(out bool match);
+            reader.ReadValueSafe(out bool matchActive);
             reader.ReadValueSafe(out int roundNumber);
             reader.ReadValueSafe(out int survivorWins);
             reader.ReadValueSafe(out int directorWins);
@@ -978,7 +978,7 @@ namespace LethalDirector
             reader.ReadValueSafe(out int daysPlayed);
 
             MatchManager.ApplyRemoteState(
-                match,
+                matchActive,
                 roundNumber,
                 survivorWins,
                 directorWins,

@@ -62,8 +62,8 @@ namespace LethalDirector
     }
 
     // Upgrade shop. Two independent catalogues (survivors and director) with their OWN point
-    // banks and one-by-one-bought counters. Points are granted to BOTH sides with every
-    // quota the survivors fill (quota number x configured gain). Server keeps authoritative
+    // banks and one-by-one-bought counters. Points are granted to BOTH sides on every day
+    // of the match (quota number x configured gain). Server keeps authoritative
     // state and broadcasts it after every change.
     public static partial class UpgradeManager
     {
@@ -170,7 +170,6 @@ namespace LethalDirector
             return Mathf.RoundToInt(v * 100f) + "%";
         }
 
-        // id is the SurvivorUpgrade / DirectorUpgrade value (cast as int)
         public static int UpgradeCount(UpgradeSide side)
         {
             return side == UpgradeSide.Survivor ? SurvivorUpgradeCount : DirectorUpgradeCount;
@@ -458,8 +457,8 @@ namespace LethalDirector
             }
         }
 
-        // called when the team leaves with a quota fulfilled: both sides gain the
-        // REACHED quota number times the configured gain
+        // called at the match start, at each day's end and when a new quota starts: both sides
+        // gain the REACHED quota number times the configured gain
         public static void GrantDailyPointsHost(int quotaNumber)
         {
             if (!NetworkSync.IsHost || !MatchManager.IsMatchActive)
@@ -851,18 +850,18 @@ namespace LethalDirector
                 grab.isInShipRoom = true;
                 grab.isInElevator = true;
             }
-            var no = go.GetComponent<Unity.Netcode.NetworkObject>();
+            var netObj = go.GetComponent<Unity.Netcode.NetworkObject>();
             // A prefab without a NetworkObject cannot be replicated, so the local copy is
             // destroyed and nothing is recorded.
-            if (no == null)
+            if (netObj == null)
             {
                 UnityEngine.Object.Destroy(go);
                 return;
             }
             // Spawn(false) spawns the object with destroyWithScene set to false. The id is
             // recorded after the spawn, since NetworkObjectId is assigned when the object spawns.
-            no.Spawn(false);
-            _purchasedItems.Add(no.NetworkObjectId);
+            netObj.Spawn(false);
+            _purchasedItems.Add(netObj.NetworkObjectId);
         }
 
         // ------------- client side: shared state -------------
@@ -1241,7 +1240,7 @@ namespace LethalDirector
             }
             // The first argument is treated as the damage amount. A non-int or non-positive value
             // passes through unchanged.
-            if (__args == null || __args.Length == 0 || !(__args[0] is int hp) || hp <= 0)
+            if (__args == null || __args.Length == 0 || !(__args[0] is int damage) || damage <= 0)
             {
                 return true;
             }
@@ -1264,7 +1263,7 @@ namespace LethalDirector
                 // Writing into __args changes the argument the original method receives. The
                 // result is at least 1, so scaled damage never disappears, and the value is left
                 // alone when the multiplier is about 1.
-                __args[0] = Mathf.Max(1, Mathf.RoundToInt(hp * mult));
+                __args[0] = Mathf.Max(1, Mathf.RoundToInt(damage * mult));
             }
             return true;
         }
